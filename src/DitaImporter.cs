@@ -1021,9 +1021,7 @@ namespace TELTATRO.CatapultDitaImportKit
 
 			foreach (XmlNode child in ditaroot.ChildNodes)
 			{
-				// Bookmap names are lowercased before the switch. The case labels that contain
-				// capitals, such as "learningObject", therefore never match here.
-				string sName = child.Name.ToLower();
+				string sName = child.Name;
 				string condition = ParseCondition(child);
 				switch (sName)
 				{
@@ -4101,7 +4099,6 @@ namespace TELTATRO.CatapultDitaImportKit
 				{
 					case "topicgroup":
 						mConditionStack.Push(condition);
-						// Here names are compared exactly as written, unlike the bookmap switch.
 						ProcessDitaMap(child, flroot);
 						mConditionStack.Pop();
 						break;
@@ -4594,7 +4591,9 @@ namespace TELTATRO.CatapultDitaImportKit
 				Url url = new Url(CurrentBase, link);
 				url.OpenAs = url.Extension;
 				url.Fragment = null;
-				ProcessMapRef(url, flroot);
+				XmlNode newNode = XmlNodeWrapper.AddChild(flroot, "TocEntry", false);
+				XmlNodeWrapper.SetAttribute(newNode, "conditions", GetCurrentStackConditions(ParseCondition(child)));
+				ProcessMapRef(url, newNode);
 			}
 		}
 

@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+
+using TELTATRO.CoreKit;
+using TELTATRO.CssKit;
+using TELTATRO.CatapultProjectKit;
+using TELTATRO.CatapultDitaImportKit;
+
+namespace DitaImportHost
+{
+	/// <summary>
+	/// Does the authoring program's part of a DITA import from the command line:
+	/// DitaImportHost &lt;project-folder&gt; &lt;source.ditamap|.dita|.xml&gt;...
+	/// </summary>
+	public static class Program
+	{
+		public static async Task<int> Main(string[] args)
+		{
+			if (args.Length < 2)
+			{
+				Console.WriteLine("Usage: DitaImportHost <project-folder> <source.ditamap|.dita|.xml>...");
+				return 1;
+			}
+
+			try
+			{
+				IUrl folder = ToUrl(args[0], true);
+				CatapultProject project = CatapultProject.Open(folder);
+				bool newProject = project == null;
+				if (newProject)
+					project = CatapultProject.Create(folder, Path.GetFileName(Path.GetFullPath(args[0]).TrimEnd('/')));
+
+				UrlList sources = new UrlList();
+				for (int i = 1; i < args.Length; i++)
+					sources.Add((Url)ToUrl(args[i], false));
+
+				CatapultImportDitaFile importDocument = new CatapultImportDitaFile(project);
+				IUrl importUrl = project.ImportFolder.AddFile(sources[0].GetFileName(), CatapultImportDitaFile.Extension);
+				if (importUrl.DoesFileExist())
+					importDocument.Load(importUrl);
+				else
+					importDocument.SourceUrl = importUrl;
+
+				DitaImporter importer = new DitaImporter();
+				importer.TemporaryProject = project;
+				importer.Project = project;
+				importer.SourceUrls = sources;
+				importer.ImportDocument = importDocument;
+				importer.NewProjectImport = newProject;
+				if (importDocument.Stylesheet != null)
+				{
+					CssStylesheet stylesheet = new CssStylesheet();
+					stylesheet.Load(importDocument.Stylesheet);
+					importer.PrimaryStylesheet = stylesheet;
+				}
+
+				bool ok = await importer.ImportAsync();
+				foreach (Url output in importer.OutputUrls)
+					Console.WriteLine(output.ToRootFrom(project.BaseUrl));
+				return ok ? 0 : 1;
+			}
+			catch (Exception e)
+			{
+				Console.WriteLine(e.Message);
+				return 1;
+			}
+		}
+
+		private static IUrl ToUrl(string path, bool folder)
+		{
+			string full = Path.GetFullPath(path).Replace('\\', '/');
+			if (folder && !full.EndsWith("/"))
+				full += "/";
+			return new Url(full, UrlParseOptions.KnownItemType);
+		}
+	}
+}
