@@ -4169,7 +4169,7 @@ namespace TELTATRO.CatapultDitaImportKit
 						{
 							XmlNode newNode = XmlNodeWrapper.AddChild(flroot, "TocEntry", false);
 							XmlNodeWrapper.SetAttribute(newNode, "conditions", GetCurrentStackConditions(condition));
-							XmlNode navtitle_node = XmlNodeWrapper.LookupDecendant(child, "navtitle");
+							XmlNode navtitle_node = child.SelectSingleNode("topicmeta/navtitle");
 							if (navtitle_node != null)
 							{
 								navtitle = navtitle_node.InnerText;

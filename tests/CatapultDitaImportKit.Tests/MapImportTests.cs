@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using System.Xml;
 
+using TELTATRO.CoreKit;
 using Xunit;
 
 namespace TELTATRO.CatapultDitaImportKit.Tests
@@ -41,6 +42,134 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 				Assert.True(run.Exists("Content/Resources/Stylesheets/guide.css"));
 				Assert.Equal("../Resources/Stylesheets/guide.css", intro.SelectSingleNode("//head/link[@rel='stylesheet']/@href").Value);
 				Assert.Equal("../../Resources/Stylesheets/guide.css", setup.SelectSingleNode("//head/link[@rel='stylesheet']/@href").Value);
+			}
+		}
+
+		private static string A(XmlNode node, string name)
+		{
+			XmlAttribute attr = node.Attributes[name];
+			return attr == null ? null : attr.Value;
+		}
+
+		[Fact]
+		public async Task NestedEntriesTopicheadAndLockedNavtitleShapeTheTocAndAMissingTopicOnlyWarns()
+		{
+			using (ImportRun run = new ImportRun())
+			{
+				run.Write("guide.ditamap", "<map><topicref href=\"intro.dita\" navtitle=\"Unlocked\"><topicref href=\"sub/setup.dita\"/></topicref>"
+						+ "<topichead navtitle=\"Heading\"><topicref href=\"locked.dita\" locktitle=\"yes\"><topicmeta><navtitle>Locked</navtitle></topicmeta></topicref>"
+						+ "<topicref href=\"missing.dita\"/></topichead></map>")
+					.Write("intro.dita", Topic("intro", "Introduction", "<p>a</p>"))
+					.Write("sub/setup.dita", Topic("setup", "Setting up", "<p>b</p>"))
+					.Write("locked.dita", Topic("locked", "Own title", "<p>c</p>"));
+
+				Assert.True(await run.ImportAsync("guide.ditamap"));
+
+				XmlNodeList top = run.Xml("Project/TOCs/guide.fltoc").DocumentElement.SelectNodes("TocEntry");
+				Assert.Equal(2, top.Count);
+				Assert.Equal("Introduction", A(top[0], "Title"));
+				XmlNode setup = top[0].SelectSingleNode("TocEntry");
+				Assert.Equal("/Content/guide/sub/setup.htm", A(setup, "Link"));
+				Assert.Equal("Heading", A(top[1], "Title"));
+				Assert.Null(A(top[1], "Link"));
+				XmlNodeList under = top[1].SelectNodes("TocEntry");
+				Assert.Equal("Locked", A(under[0], "Title"));
+				Assert.Equal("/Content/guide/missing.htm", A(under[1], "Link"));
+				Assert.Contains("Linked DITA file does not exist: missing.dita", run.Log);
+				Assert.True(run.Exists("Content/guide/locked.htm"));
+				Assert.False(run.Exists("Content/guide/missing.htm"));
+			}
+		}
+
+		[Fact]
+		public async Task LooseTopicsShareOneTocNamedAfterTheFirst()
+		{
+			using (ImportRun run = new ImportRun())
+			{
+				run.Write("alpha.dita", Topic("alpha", "Alpha", "<p>a</p>")).Write("more/beta.xml", Topic("beta", "Beta", "<p>b</p>"));
+
+				Assert.True(await run.ImportAsync("alpha.dita", "more/beta.xml"));
+
+				XmlNodeList entries = run.Xml("Project/TOCs/alpha.fltoc").DocumentElement.SelectNodes("TocEntry");
+				Assert.Equal(2, entries.Count);
+				Assert.Equal("Alpha", A(entries[0], "Title"));
+				Assert.Equal("/Content/alpha/alpha.htm", A(entries[0], "Link"));
+				Assert.Equal("Beta", A(entries[1], "Title"));
+				Assert.Equal("/Content/alpha/more/beta.htm", A(entries[1], "Link"));
+				Assert.False(run.Exists("Project/TOCs/beta.fltoc"));
+			}
+		}
+
+		[Fact]
+		public async Task SubmapsGetTheirOwnTocsLinkedWithReplaceMergeNode()
+		{
+			using (ImportRun run = new ImportRun())
+			{
+				run.Write("main.ditamap", "<map><mapref href=\"subs/one.ditamap\" audience=\"admin\"/><topicref href=\"two.ditamap\" format=\"ditamap\"/></map>")
+					.Write("subs/one.ditamap", "<map><topicref href=\"b.dita\"/></map>")
+					.Write("subs/b.dita", Topic("b", "Topic B", "<p>b</p>"))
+					.Write("two.ditamap", "<map><topicref href=\"c.dita\"/></map>")
+					.Write("c.dita", Topic("c", "Topic C", "<p>c</p>"));
+
+				Assert.True(await run.ImportAsync("main.ditamap"));
+
+				XmlNodeList entries = run.Xml("Project/TOCs/main.fltoc").DocumentElement.SelectNodes("TocEntry");
+				Assert.Equal(2, entries.Count);
+				Assert.Equal("/Project/TOCs/one.fltoc", A(entries[0], "Link"));
+				Assert.Equal("True", A(entries[0], "ReplaceMergeNode"));
+				Assert.Equal("Audience.admin", A(entries[0], "conditions"));
+				Assert.Equal("/Project/TOCs/two.fltoc", A(entries[1], "Link"));
+				Assert.Equal("True", A(entries[1], "ReplaceMergeNode"));
+				Assert.Equal("Topic B", A(run.Xml("Project/TOCs/one.fltoc").DocumentElement.SelectSingleNode("TocEntry"), "Title"));
+				Assert.Equal("/Content/main/c.htm", A(run.Xml("Project/TOCs/two.fltoc").DocumentElement.SelectSingleNode("TocEntry"), "Link"));
+			}
+		}
+
+		[Fact]
+		public async Task TopicsetrefAndAnchorrefBringEntriesInAndAnUnusedAnchorLeavesNone()
+		{
+			using (ImportRun run = new ImportRun())
+			{
+				run.Write("main.ditamap", "<map><topicsetref href=\"sets.ditamap#set\"/><anchor id=\"hook\"/><anchor id=\"unused\"/>"
+						+ "<anchorref href=\"#hook\"><topicref href=\"e.dita\"/></anchorref></map>")
+					.Write("sets.ditamap", "<map><topicset id=\"set\" navtitle=\"The set\"><topicref href=\"d.dita\"/></topicset></map>")
+					.Write("d.dita", Topic("d", "Topic D", "<p>d</p>"))
+					.Write("e.dita", Topic("e", "Topic E", "<p>e</p>"));
+
+				Assert.True(await run.ImportAsync("main.ditamap"));
+
+				XmlNode root = run.Xml("Project/TOCs/main.fltoc").DocumentElement;
+				XmlNodeList entries = root.SelectNodes("TocEntry");
+				Assert.Equal(3, entries.Count);
+				Assert.Equal("The set", A(entries[0], "Title"));
+				Assert.Equal("/Content/main/d.htm", A(entries[0].SelectSingleNode("TocEntry"), "Link"));
+				Assert.Equal("/Content/main/e.htm", A(entries[1], "Link"));
+				Assert.Equal("/Content/main/e.htm", A(entries[2], "Link"));
+				Assert.Null(root.SelectSingleNode("//TocEntry[@anchorid]"));
+			}
+		}
+
+		[Fact]
+		public async Task ImportErrors()
+		{
+			DitaImportException noProject = await Assert.ThrowsAsync<DitaImportException>(() => new DitaImporter().ImportAsync());
+			Assert.Equal(150037, noProject.LogEntry.ErrorID);
+
+			using (ImportRun run = new ImportRun())
+			{
+				run.Write("gone.ditamap", "<map><topicref href=\"a.dita\"/><topicref href=\"b.dita\"/></map>");
+				DitaImportException nothing = await Assert.ThrowsAsync<DitaImportException>(() => run.ImportAsync("gone.ditamap"));
+				Assert.StartsWith("No content was converted", nothing.Message);
+			}
+
+			using (ImportRun run = new ImportRun())
+			{
+				run.Write("bad.ditamap", "<map><topicref href=\"good.dita\"/><topicref href=\"bad.dita\"/></map>")
+					.Write("good.dita", Topic("good", "Good", "<p>g</p>"))
+					.Write("bad.dita", Topic("bad", "Bad", "<p>unclosed"));
+				LogEntryException bad = await Assert.ThrowsAsync<DitaImportException>(() => run.ImportAsync("bad.ditamap"));
+				Assert.Equal(150038, bad.LogEntry.ErrorID);
+				Assert.EndsWith("bad.dita", bad.LogEntry.File);
 			}
 		}
 	}
