@@ -1122,7 +1122,7 @@ namespace TELTATRO.CatapultDitaImportKit
 								XmlNodeWrapper.SetAttribute(newNode, "StartChapter", "True");
 							}
 							XmlNodeWrapper.SetAttribute(newNode, "conditions", GetCurrentStackConditions(condition));
-							XmlNode navtitle_node = XmlNodeWrapper.LookupDecendant(child, "navtitle");
+							XmlNode navtitle_node = child.SelectSingleNode("topicmeta/navtitle");
 							if (navtitle_node != null)
 							{
 								navtitle = navtitle_node.InnerText;

@@ -30,7 +30,7 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 						+ "<frontmatter><booklists><toc/><indexlist/></booklists></frontmatter>"
 						+ "<chapter href=\"ch1.dita\"><topicref href=\"ch1sub.dita\"/></chapter><chapter href=\"ch2.dita\"/>"
 						+ "<appendix href=\"appa.dita\"/>"
-						+ "<backmatter><topichead navtitle=\"Extras\"><topicref href=\"notes.dita\"/></topichead></backmatter></bookmap>");
+						+ "<backmatter><topichead navtitle=\"Extras\"><topicref href=\"notes.dita\"><topicmeta><navtitle>Nav</navtitle></topicmeta></topicref></topichead></backmatter></bookmap>");
 
 				Assert.True(await run.ImportAsync("book.ditamap"));
 
