@@ -2086,7 +2086,7 @@ namespace TELTATRO.CatapultDitaImportKit
 			if (keyref.KeyType == DitaKeyType.Link || keyref.KeyType == DitaKeyType.Both)
 			{
 				link = htmlroot.AddChild("a");
-				link.SetAttribute("href", keyref.Link);
+				link.SetAttribute("href", GetRelativeOutputLink(new Url(CurrentBase, keyref.Link)));
 				string desc = null;
 				keyref.MetaDataElements.TryGetValue("shortdesc", out desc);
 				if (!string.IsNullOrEmpty(desc))
@@ -2496,6 +2496,7 @@ namespace TELTATRO.CatapultDitaImportKit
 
 			ExecContext.LogStandard(ResourceStrings.Get(5, "Created snippet: {0}"), filename);
 			mOutputUrls.Add(urSnippetFile);
+			mOutputTopicsToPatch.Add(urSnippetFile, urSnippetFile);
 			
 			return urSnippetFile;
 		}
