@@ -253,12 +253,12 @@ namespace TELTATRO.CssKit
 	/// </summary>
 	public class CssStylesheetLink
 	{
+		private readonly XmlElement mElement;
+
 		internal CssStylesheetLink(XmlElement element)
 		{
-			Element = element;
+			mElement = element;
 		}
-
-		public XmlElement Element { get; }
 	}
 
 	/// <summary>
