@@ -909,7 +909,7 @@ namespace TELTATRO.CatapultDitaImportKit
 				XmlNodeWrapper.SetAttribute(matchingImageNode, "usemap", "#" + id_name);
 			}
 
-			XmlNode body = htmlroot.ParentNode;
+			XmlNode body = htmlroot;
 			while (body.Name != "body")
 				body = body.ParentNode;
 
