@@ -14,12 +14,6 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 			return run;
 		}
 
-		private static string Attr(XmlNode node, string name)
-		{
-			XmlAttribute attribute = node.Attributes[name];
-			return attribute == null ? null : attribute.Value;
-		}
-
 		[Fact]
 		public async Task BookmapGivesChapterEntriesProxyTopicsAndConvertedTopics()
 		{
@@ -36,20 +30,20 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 
 				XmlNodeList entries = run.Xml("Project/TOCs/book.fltoc").DocumentElement.SelectNodes("TocEntry");
 				Assert.Equal(6, entries.Count);
-				Assert.Equal("Table of Contents", Attr(entries[0], "Title"));
-				Assert.Equal("/Content/book/toc.htm", Attr(entries[0], "Link"));
-				Assert.Equal("Index", Attr(entries[1], "Title"));
-				Assert.Equal("/Content/book/indexlist.htm", Attr(entries[1], "Link"));
+				Assert.Equal("Table of Contents", ImportRun.Attr(entries[0], "Title"));
+				Assert.Equal("/Content/book/toc.htm", ImportRun.Attr(entries[0], "Link"));
+				Assert.Equal("Index", ImportRun.Attr(entries[1], "Title"));
+				Assert.Equal("/Content/book/indexlist.htm", ImportRun.Attr(entries[1], "Link"));
 				string[] titles = { "One", "Two", "Appendix" };
 				for (int i = 0; i < 3; i++)
 				{
-					Assert.Equal(titles[i], Attr(entries[i + 2], "Title"));
-					Assert.Equal("True", Attr(entries[i + 2], "StartChapter"));
+					Assert.Equal(titles[i], ImportRun.Attr(entries[i + 2], "Title"));
+					Assert.Equal("True", ImportRun.Attr(entries[i + 2], "StartChapter"));
 				}
-				Assert.Equal("/Content/book/ch1sub.htm", Attr(entries[2].SelectSingleNode("TocEntry"), "Link"));
-				Assert.Equal("Extras", Attr(entries[5], "Title"));
-				Assert.Null(Attr(entries[5], "StartChapter"));
-				Assert.Equal("/Content/book/notes.htm", Attr(entries[5].SelectSingleNode("TocEntry"), "Link"));
+				Assert.Equal("/Content/book/ch1sub.htm", ImportRun.Attr(entries[2].SelectSingleNode("TocEntry"), "Link"));
+				Assert.Equal("Extras", ImportRun.Attr(entries[5], "Title"));
+				Assert.Null(ImportRun.Attr(entries[5], "StartChapter"));
+				Assert.Equal("/Content/book/notes.htm", ImportRun.Attr(entries[5].SelectSingleNode("TocEntry"), "Link"));
 
 				Assert.Contains("<body><TorbeTra:tocProxy /></body>", run.Text("Content/book/toc.htm"));
 				Assert.Contains("<body><TorbeTra:indexProxy /></body>", run.Text("Content/book/indexlist.htm"));
@@ -71,15 +65,15 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 				Assert.True(await run.ImportAsync("course.ditamap"));
 
 				XmlNode lesson = run.Xml("Project/TOCs/course.fltoc").DocumentElement.SelectSingleNode("TocEntry");
-				Assert.Equal("Lesson", Attr(lesson, "Title"));
-				Assert.Equal("/Content/course/lo.htm", Attr(lesson, "Link"));
+				Assert.Equal("Lesson", ImportRun.Attr(lesson, "Title"));
+				Assert.Equal("/Content/course/lo.htm", ImportRun.Attr(lesson, "Link"));
 				XmlNodeList children = lesson.SelectNodes("TocEntry");
 				Assert.Equal(3, children.Count);
-				Assert.Equal("/Content/course/su.htm", Attr(children[2], "Link"));
+				Assert.Equal("/Content/course/su.htm", ImportRun.Attr(children[2], "Link"));
 
 				XmlNodeList items = run.Xml("Content/course/lo.htm").SelectNodes("//body/div[@class='related-links']/ol/li/strong/a");
 				Assert.Equal(3, items.Count);
-				Assert.Equal("ov.htm", Attr(items[0], "href"));
+				Assert.Equal("ov.htm", ImportRun.Attr(items[0], "href"));
 				Assert.Equal("Content", items[1].InnerText);
 
 				XmlDocument content = run.Xml("Content/course/co.htm");
@@ -110,13 +104,13 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 
 				XmlNodeList entries = run.Xml("Project/TOCs/r.fltoc").DocumentElement.SelectNodes("TocEntry");
 				Assert.Equal(4, entries.Count);
-				Assert.Equal("Alpha Kept", Attr(entries[0], "Title"));
-				Assert.Equal("Beta", Attr(entries[1], "Title"));
-				Assert.Equal("True", Attr(entries[1], "StartChapter"));
-				Assert.Equal("/Content/r/missing.htm", Attr(entries[2], "Link"));
-				Assert.Null(Attr(entries[2], "StartChapter"));
+				Assert.Equal("Alpha Kept", ImportRun.Attr(entries[0], "Title"));
+				Assert.Equal("Beta", ImportRun.Attr(entries[1], "Title"));
+				Assert.Equal("True", ImportRun.Attr(entries[1], "StartChapter"));
+				Assert.Equal("/Content/r/missing.htm", ImportRun.Attr(entries[2], "Link"));
+				Assert.Null(ImportRun.Attr(entries[2], "StartChapter"));
 				Assert.Contains("Linked DITA topic does not exist: missing.dita", run.Log);
-				Assert.Equal("Audience.expert", Attr(entries[3], "conditions"));
+				Assert.Equal("Audience.expert", ImportRun.Attr(entries[3], "conditions"));
 				Assert.False(run.Exists("Content/r/res.htm"));
 				Assert.True(run.Exists("Content/r/t.htm"));
 			}

@@ -106,6 +106,13 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 			return doc;
 		}
 
+		/// <summary>The attribute's value, or null when the node has none.</summary>
+		public static string Attr(XmlNode node, string name)
+		{
+			XmlAttribute attribute = node.Attributes[name];
+			return attribute == null ? null : attribute.Value;
+		}
+
 		public static IUrl Url(string path)
 		{
 			return new Url(Path.GetFullPath(path), UrlParseOptions.KnownItemType);

@@ -45,12 +45,6 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 			}
 		}
 
-		private static string A(XmlNode node, string name)
-		{
-			XmlAttribute attr = node.Attributes[name];
-			return attr == null ? null : attr.Value;
-		}
-
 		[Fact]
 		public async Task NestedEntriesTopicheadAndLockedNavtitleShapeTheTocAndAMissingTopicOnlyWarns()
 		{
@@ -67,14 +61,14 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 
 				XmlNodeList top = run.Xml("Project/TOCs/guide.fltoc").DocumentElement.SelectNodes("TocEntry");
 				Assert.Equal(2, top.Count);
-				Assert.Equal("Introduction", A(top[0], "Title"));
+				Assert.Equal("Introduction", ImportRun.Attr(top[0], "Title"));
 				XmlNode setup = top[0].SelectSingleNode("TocEntry");
-				Assert.Equal("/Content/guide/sub/setup.htm", A(setup, "Link"));
-				Assert.Equal("Heading", A(top[1], "Title"));
-				Assert.Null(A(top[1], "Link"));
+				Assert.Equal("/Content/guide/sub/setup.htm", ImportRun.Attr(setup, "Link"));
+				Assert.Equal("Heading", ImportRun.Attr(top[1], "Title"));
+				Assert.Null(ImportRun.Attr(top[1], "Link"));
 				XmlNodeList under = top[1].SelectNodes("TocEntry");
-				Assert.Equal("Locked", A(under[0], "Title"));
-				Assert.Equal("/Content/guide/missing.htm", A(under[1], "Link"));
+				Assert.Equal("Locked", ImportRun.Attr(under[0], "Title"));
+				Assert.Equal("/Content/guide/missing.htm", ImportRun.Attr(under[1], "Link"));
 				Assert.Contains("Linked DITA file does not exist: missing.dita", run.Log);
 				Assert.True(run.Exists("Content/guide/locked.htm"));
 				Assert.False(run.Exists("Content/guide/missing.htm"));
@@ -92,10 +86,10 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 
 				XmlNodeList entries = run.Xml("Project/TOCs/alpha.fltoc").DocumentElement.SelectNodes("TocEntry");
 				Assert.Equal(2, entries.Count);
-				Assert.Equal("Alpha", A(entries[0], "Title"));
-				Assert.Equal("/Content/alpha/alpha.htm", A(entries[0], "Link"));
-				Assert.Equal("Beta", A(entries[1], "Title"));
-				Assert.Equal("/Content/alpha/more/beta.htm", A(entries[1], "Link"));
+				Assert.Equal("Alpha", ImportRun.Attr(entries[0], "Title"));
+				Assert.Equal("/Content/alpha/alpha.htm", ImportRun.Attr(entries[0], "Link"));
+				Assert.Equal("Beta", ImportRun.Attr(entries[1], "Title"));
+				Assert.Equal("/Content/alpha/more/beta.htm", ImportRun.Attr(entries[1], "Link"));
 				Assert.False(run.Exists("Project/TOCs/beta.fltoc"));
 			}
 		}
@@ -115,13 +109,13 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 
 				XmlNodeList entries = run.Xml("Project/TOCs/main.fltoc").DocumentElement.SelectNodes("TocEntry");
 				Assert.Equal(2, entries.Count);
-				Assert.Equal("/Project/TOCs/one.fltoc", A(entries[0], "Link"));
-				Assert.Equal("True", A(entries[0], "ReplaceMergeNode"));
-				Assert.Equal("Audience.admin", A(entries[0], "conditions"));
-				Assert.Equal("/Project/TOCs/two.fltoc", A(entries[1], "Link"));
-				Assert.Equal("True", A(entries[1], "ReplaceMergeNode"));
-				Assert.Equal("Topic B", A(run.Xml("Project/TOCs/one.fltoc").DocumentElement.SelectSingleNode("TocEntry"), "Title"));
-				Assert.Equal("/Content/main/c.htm", A(run.Xml("Project/TOCs/two.fltoc").DocumentElement.SelectSingleNode("TocEntry"), "Link"));
+				Assert.Equal("/Project/TOCs/one.fltoc", ImportRun.Attr(entries[0], "Link"));
+				Assert.Equal("True", ImportRun.Attr(entries[0], "ReplaceMergeNode"));
+				Assert.Equal("Audience.admin", ImportRun.Attr(entries[0], "conditions"));
+				Assert.Equal("/Project/TOCs/two.fltoc", ImportRun.Attr(entries[1], "Link"));
+				Assert.Equal("True", ImportRun.Attr(entries[1], "ReplaceMergeNode"));
+				Assert.Equal("Topic B", ImportRun.Attr(run.Xml("Project/TOCs/one.fltoc").DocumentElement.SelectSingleNode("TocEntry"), "Title"));
+				Assert.Equal("/Content/main/c.htm", ImportRun.Attr(run.Xml("Project/TOCs/two.fltoc").DocumentElement.SelectSingleNode("TocEntry"), "Link"));
 			}
 		}
 
@@ -141,10 +135,10 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 				XmlNode root = run.Xml("Project/TOCs/main.fltoc").DocumentElement;
 				XmlNodeList entries = root.SelectNodes("TocEntry");
 				Assert.Equal(3, entries.Count);
-				Assert.Equal("The set", A(entries[0], "Title"));
-				Assert.Equal("/Content/main/d.htm", A(entries[0].SelectSingleNode("TocEntry"), "Link"));
-				Assert.Equal("/Content/main/e.htm", A(entries[1], "Link"));
-				Assert.Equal("/Content/main/e.htm", A(entries[2], "Link"));
+				Assert.Equal("The set", ImportRun.Attr(entries[0], "Title"));
+				Assert.Equal("/Content/main/d.htm", ImportRun.Attr(entries[0].SelectSingleNode("TocEntry"), "Link"));
+				Assert.Equal("/Content/main/e.htm", ImportRun.Attr(entries[1], "Link"));
+				Assert.Equal("/Content/main/e.htm", ImportRun.Attr(entries[2], "Link"));
 				Assert.Null(root.SelectSingleNode("//TocEntry[@anchorid]"));
 			}
 		}
