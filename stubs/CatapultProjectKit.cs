@@ -210,9 +210,11 @@ namespace TELTATRO.CatapultProjectKit
 			mDocument = new XmlDocument();
 		}
 
-		protected CatapultProjectFile(CatapultProject project) : this()
+		/// <summary>A new file of project whose document holds an empty rootName element.</summary>
+		protected CatapultProjectFile(CatapultProject project, string rootName) : this()
 		{
 			mProject = project;
+			mDocument.AppendChild(mDocument.CreateElement(rootName));
 		}
 
 		public CatapultProject Project
@@ -267,9 +269,8 @@ namespace TELTATRO.CatapultProjectKit
 		private IUrl mResolveUrl;
 		private List<XmlAttribute> mLinks = new List<XmlAttribute>();
 
-		public CatapultSnippetFile(CatapultProject project) : base(project)
+		public CatapultSnippetFile(CatapultProject project) : base(project, "html")
 		{
-			Document.AppendChild(Document.CreateElement("html"));
 		}
 
 		public static string Extension
@@ -319,9 +320,8 @@ namespace TELTATRO.CatapultProjectKit
 	/// <summary>A table of contents: root CatapultToc with TocEntry children.</summary>
 	public class CatapultTocFile : CatapultProjectFile
 	{
-		public CatapultTocFile(CatapultProject project) : base(project)
+		public CatapultTocFile(CatapultProject project) : base(project, "CatapultToc")
 		{
-			Document.AppendChild(Document.CreateElement("CatapultToc"));
 		}
 
 		public static string Extension
@@ -333,9 +333,8 @@ namespace TELTATRO.CatapultProjectKit
 	/// <summary>A relationship table file.</summary>
 	public class CatapultRelationshipTableFile : CatapultProjectFile
 	{
-		public CatapultRelationshipTableFile(CatapultProject project) : base(project)
+		public CatapultRelationshipTableFile(CatapultProject project) : base(project, "CatapultRelationshipTable")
 		{
-			Document.AppendChild(Document.CreateElement("CatapultRelationshipTable"));
 		}
 
 		public static string Extension
@@ -347,9 +346,8 @@ namespace TELTATRO.CatapultProjectKit
 	/// <summary>A condition tag set: root CatapultConditionTagSet with ConditionTag Name BackgroundColor children.</summary>
 	public class CatapultConditionTagSetFile : CatapultProjectFile
 	{
-		public CatapultConditionTagSetFile(CatapultProject project) : base(project)
+		public CatapultConditionTagSetFile(CatapultProject project) : base(project, "CatapultConditionTagSet")
 		{
-			Document.AppendChild(Document.CreateElement("CatapultConditionTagSet"));
 		}
 
 		public static string Extension
@@ -361,9 +359,8 @@ namespace TELTATRO.CatapultProjectKit
 	/// <summary>An alias (context-sensitive help) file: one Map Name Link element per identifier.</summary>
 	public class CatapultAliasFile : CatapultProjectFile
 	{
-		public CatapultAliasFile(CatapultProject project) : base(project)
+		public CatapultAliasFile(CatapultProject project) : base(project, "CatapultAlias")
 		{
-			Document.AppendChild(Document.CreateElement("CatapultAlias"));
 		}
 
 		public static string Extension
@@ -400,9 +397,8 @@ namespace TELTATRO.CatapultProjectKit
 	/// <summary>An output target: root CatapultTarget with attributes Type and (optional) MasterPage.</summary>
 	public class CatapultTargetFile : CatapultProjectFile
 	{
-		public CatapultTargetFile(CatapultProject project) : base(project)
+		public CatapultTargetFile(CatapultProject project) : base(project, "CatapultTarget")
 		{
-			Document.AppendChild(Document.CreateElement("CatapultTarget"));
 		}
 
 		public bool IsWebHelp
@@ -425,7 +421,7 @@ namespace TELTATRO.CatapultProjectKit
 	/// <summary>Import settings; lists the files the previous import generated (GeneratedFile Url children).</summary>
 	public class CatapultImportFile : CatapultProjectFile
 	{
-		protected CatapultImportFile(CatapultProject project) : base(project)
+		protected CatapultImportFile(CatapultProject project, string rootName) : base(project, rootName)
 		{
 		}
 
@@ -453,9 +449,8 @@ namespace TELTATRO.CatapultProjectKit
 		private IUrl mStylesheet;
 		private XmlStylesDocument mImportStyles;
 
-		public CatapultImportDitaFile(CatapultProject project) : base(project)
+		public CatapultImportDitaFile(CatapultProject project) : base(project, "CatapultImportDita")
 		{
-			Document.AppendChild(Document.CreateElement("CatapultImportDita"));
 		}
 
 		public static string Extension

@@ -253,12 +253,6 @@ namespace TELTATRO.CssKit
 	/// </summary>
 	public class CssStylesheetLink
 	{
-		private readonly XmlElement mElement;
-
-		internal CssStylesheetLink(XmlElement element)
-		{
-			mElement = element;
-		}
 	}
 
 	/// <summary>
@@ -274,7 +268,7 @@ namespace TELTATRO.CssKit
 			{
 				XmlElement link = child as XmlElement;
 				if (link != null && link.LocalName == "link" && link.GetAttribute("href") == href)
-					return new CssStylesheetLink(link);
+					return new CssStylesheetLink();
 			}
 			return null;
 		}
