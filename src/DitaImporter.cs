@@ -65,6 +65,8 @@ namespace TELTATRO.CatapultDitaImportKit
 		private Dictionary<IUrl, IUrl> mOutputTopicsToPatch = new Dictionary<IUrl, IUrl>();
 		private Dictionary<IUrl, IUrl> mMissingLinkUrls = new Dictionary<IUrl, IUrl>();
 		private UrlList mProcessedDitamaps = new UrlList();
+		/// <summary>The TOC file saved for each processed map, by the map's normalized plain path.</summary>
+		private Dictionary<string, IUrl> mMapTocUrls = new Dictionary<string, IUrl>();
 		private StringList mAudienceConditions = new StringList();
 		private StringList mPlatformConditions = new StringList();
 		private StringList mProductConditions = new StringList();
@@ -1088,13 +1090,14 @@ namespace TELTATRO.CatapultDitaImportKit
 					case "learningContentComponentRef":
 					case "learningSummaryRef":
 					case "learningPostAssessmentRef":
-						string processingRole = XmlNodeWrapper.GetAttributeString(child, "processing-role", null, true);
+						string processingRole = XmlNodeWrapper.GetAttributeString(child, "processing-role", sName == "keydef" ? "resource-only" : null, true);
 						string navtitle = null;
-						string href = XmlNodeWrapper.GetAttributeString(child, "href", null, true);
+						string href = GetReferenceLink(child);
 						string format = XmlNodeWrapper.GetAttributeString(child, "format", "dita", true);
 						// Resource-only references produce no TOC entry. keydef targets are copied
 						// to the output, while other targets only have their output url recorded.
-						// All of them are deleted at the end of PostProcessTopics.
+						// Resource-only topics (.dita/.xml) are deleted at the end of PostProcessTopics;
+						// other files stay.
 						if (processingRole == "resource-only")
 						{
 							if (!string.IsNullOrEmpty(href))
@@ -1110,7 +1113,8 @@ namespace TELTATRO.CatapultDitaImportKit
 								{
 									outUrl = GetOutputUrl(url);
 								}
-								mResourceOnlyTopics.AddUnique(outUrl.ToUrl());
+								if (url.HasExtensionIn("xml;dita"))
+									mResourceOnlyTopics.AddUnique(outUrl.ToUrl());
 							}
 						}
 						else
@@ -2086,7 +2090,8 @@ namespace TELTATRO.CatapultDitaImportKit
 			if (keyref.KeyType == DitaKeyType.Link || keyref.KeyType == DitaKeyType.Both)
 			{
 				link = htmlroot.AddChild("a");
-				link.SetAttribute("href", GetRelativeOutputLink(new Url(CurrentBase, keyref.Link)));
+				Url keyUrl = new Url(CurrentBase, keyref.Link);
+				link.SetAttribute("href", keyUrl.IsLocalFile ? GetRelativeOutputLink(keyUrl) : keyref.Link);
 				string desc = null;
 				keyref.MetaDataElements.TryGetValue("shortdesc", out desc);
 				if (!string.IsNullOrEmpty(desc))
@@ -3359,6 +3364,10 @@ namespace TELTATRO.CatapultDitaImportKit
 		
 		protected void PostProcessTopics()
 		{
+			// A topic that a TOC entry references is not resource-only, even when a keydef points at it.
+			foreach (Url topic in mTopicUrls)
+				mResourceOnlyTopics.Remove(GetOutputUrl(topic).ToUrl());
+
 			ExecContext.LogStandard(ResourceStrings.Get(9, "Converting referenced DITA files..."));
 			SetProgress2(0, mFilesToConvert.Count);
 
@@ -4045,6 +4054,7 @@ namespace TELTATRO.CatapultDitaImportKit
 			mCurrentTocFile.SourceUrl = mCurrentTocFile.Project.TocFolder.AddFile(map.GetFileName(), CatapultTocFile.Extension);
 			mCurrentTocFile.SourceUrl = GetUniqueFilename(mCurrentTocFile.SourceUrl);
 			mTocFiles.Add(mCurrentTocFile);
+			mMapTocUrls[map.NormalizedPlainPath] = mCurrentTocFile.SourceUrl;
 			
 			XmlDocument doc = new XmlDocument();
 			XmlDocumentWrapper.LoadWithoutDocTypeDita(doc, map, true);
@@ -4054,7 +4064,8 @@ namespace TELTATRO.CatapultDitaImportKit
 
 			// Relationship tables are written before the TOC is walked, and their hrefs come from
 			// GetOutputUrl. That call also fixes the output location of every topic a reltable
-			// references.
+			// references. The map's keys are collected first, so that keyrefs in them resolve.
+			ProcessKeyNodes(doc.DocumentElement);
 			ProcessRelationshipTables(doc.DocumentElement, map);
 
 			// The first map that declares xml:lang sets the project language. Later maps do not
@@ -4144,9 +4155,9 @@ namespace TELTATRO.CatapultDitaImportKit
 					case "learningContentComponentRef":
 					case "learningSummaryRef":
 					case "learningPostAssessmentRef":
-						string sProcessingRole = XmlNodeWrapper.GetAttributeString(child, "processing-role", null, true);
+						string sProcessingRole = XmlNodeWrapper.GetAttributeString(child, "processing-role", sName == "keydef" ? "resource-only" : null, true);
 						string navtitle = null;
-						string href = XmlNodeWrapper.GetAttributeString(child, "href", null, true);
+						string href = GetReferenceLink(child);
 						string format = XmlNodeWrapper.GetAttributeString(child, "format", "dita", true);
 						if (sProcessingRole == "resource-only")
 						{
@@ -4163,7 +4174,8 @@ namespace TELTATRO.CatapultDitaImportKit
 								{
 									outUrl = GetOutputUrl(url);
 								}
-								mResourceOnlyTopics.AddUnique(outUrl.ToUrl());
+								if (url.HasExtensionIn("xml;dita"))
+									mResourceOnlyTopics.AddUnique(outUrl.ToUrl());
 							}
 						}
 						else
@@ -4256,9 +4268,7 @@ namespace TELTATRO.CatapultDitaImportKit
 			PopCurrentInFile();
 			flnode.SetAttribute("Title",originalTitle);
 
-            // The link assumes the sub-TOC was saved under the map's file name. GetUniqueFilename
-            // in ProcessDitaMap may have given it a different name.
-            IUrl urFLEntry = mCurrentTocFile.Project.TocFolder.AddFile(originalTitle, CatapultTocFile.Extension).ToRootFrom(mTemporaryProject.BaseUrl);
+            IUrl urFLEntry = mMapTocUrls[srcmap.NormalizedPlainPath].ToRootFrom(mTemporaryProject.BaseUrl);
 
 			flnode.SetAttribute("Link", urFLEntry.ToString());
 			// Marks the entry so that the linked sub-TOC takes its place when merged.
@@ -4298,7 +4308,9 @@ namespace TELTATRO.CatapultDitaImportKit
 			else if (!string.IsNullOrEmpty(sHref))
 			{
 				// link type key
-				mKeyManager.AddKey(key, sHref, metaData, metaData.Count > 0 ? DitaKeyType.Both : DitaKeyType.Link);
+				// The link is stored resolved against the defining map, since topics use it from
+				// their own folders.
+				mKeyManager.AddKey(key, new Url(CurrentBase, sHref).ToString(), metaData, metaData.Count > 0 ? DitaKeyType.Both : DitaKeyType.Link);
 				string processingRole = XmlNodeWrapper.GetAttributeString(child, "processing-role", null, true);
 				if (!string.IsNullOrEmpty(processingRole))
 				{
@@ -4541,7 +4553,11 @@ namespace TELTATRO.CatapultDitaImportKit
 				Url url = null;
 				if(!link.StartsWith("#"))
 				{
-					url = new Url(link, UrlParseOptions.KnownItemType);
+					// Recorded under the TOC of the map that the href names.
+					url = new Url(CurrentBase, link);
+					IUrl tocUrl;
+					if (mMapTocUrls.TryGetValue(url.NormalizedPlainPath, out tocUrl))
+						url = new Url(tocUrl, url.Fragment);
 				}
 				else
 				{
@@ -4580,7 +4596,9 @@ namespace TELTATRO.CatapultDitaImportKit
 				XmlNodeCreator translated = XmlNodeCreator.SafeCreate("map");
 				translated.AppendInnerXml(matchingNode.OuterXml);
 
+				PushCurrentInFile(url);
 				ProcessDitaMap(translated.Node, flroot);
+				PopCurrentInFile();
 			}
 		}
 

@@ -524,6 +524,7 @@ namespace TELTATRO.CatapultProjectKit
 		private int mProgressMax;
 		private int mProgress2;
 		private int mProgress2Max;
+		private HashSet<string> mGivenNames = new HashSet<string>();
 
 		public CatapultProject Project
 		{
@@ -574,12 +575,16 @@ namespace TELTATRO.CatapultProjectKit
 			return GetUniqueFilename(url.ToUrl());
 		}
 
-		/// <summary>url when no file exists there, else the first free "name1.ext", "name2.ext"... in the same folder.</summary>
+		/// <summary>
+		/// url when no file exists there and this importer has not handed it out yet (files such as TOCs are saved
+		/// only at the end), else the first free "name1.ext", "name2.ext"... in the same folder.
+		/// </summary>
 		protected Url GetUniqueFilename(Url url)
 		{
 			Url candidate = url;
-			for (int i = 1; candidate.DoesFileExist(); i++)
+			for (int i = 1; candidate.DoesFileExist() || mGivenNames.Contains(candidate.NormalizedPlainPath); i++)
 				candidate = new Url(url.ToFolder(), url.GetFileName() + i, url.Extension);
+			mGivenNames.Add(candidate.NormalizedPlainPath);
 			return candidate;
 		}
 

@@ -99,23 +99,31 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 		{
 			using (ImportRun run = new ImportRun())
 			{
-				run.Write("main.ditamap", "<map><mapref href=\"subs/one.ditamap\" audience=\"admin\"/><topicref href=\"two.ditamap\" format=\"ditamap\"/></map>")
+				run.Write("main.ditamap", "<map><mapref href=\"subs/one.ditamap\" audience=\"admin\"/><topicref href=\"two/one.ditamap\" format=\"ditamap\"/>"
+						+ "<mapref href=\"subs/one.ditamap\"/></map>")
 					.Write("subs/one.ditamap", "<map><topicref href=\"b.dita\"/></map>")
 					.Write("subs/b.dita", Topic("b", "Topic B", "<p>b</p>"))
-					.Write("two.ditamap", "<map><topicref href=\"c.dita\"/></map>")
-					.Write("c.dita", Topic("c", "Topic C", "<p>c</p>"));
+					.Write("two/one.ditamap", "<map><topicref href=\"c.dita\"/></map>")
+					.Write("two/c.dita", Topic("c", "Topic C", "<p>c</p>"));
 
 				Assert.True(await run.ImportAsync("main.ditamap"));
 
 				XmlNodeList entries = run.Xml("Project/TOCs/main.fltoc").DocumentElement.SelectNodes("TocEntry");
-				Assert.Equal(2, entries.Count);
+				Assert.Equal(3, entries.Count);
 				Assert.Equal("/Project/TOCs/one.fltoc", ImportRun.Attr(entries[0], "Link"));
 				Assert.Equal("True", ImportRun.Attr(entries[0], "ReplaceMergeNode"));
 				Assert.Equal("Audience.admin", ImportRun.Attr(entries[0], "conditions"));
-				Assert.Equal("/Project/TOCs/two.fltoc", ImportRun.Attr(entries[1], "Link"));
+				Assert.Equal("/Project/TOCs/one1.fltoc", ImportRun.Attr(entries[1], "Link"));
 				Assert.Equal("True", ImportRun.Attr(entries[1], "ReplaceMergeNode"));
+				Assert.Equal("/Project/TOCs/one.fltoc", ImportRun.Attr(entries[2], "Link"));
 				Assert.Equal("Topic B", ImportRun.Attr(run.Xml("Project/TOCs/one.fltoc").DocumentElement.SelectSingleNode("TocEntry"), "Title"));
-				Assert.Equal("/Content/main/c.htm", ImportRun.Attr(run.Xml("Project/TOCs/two.fltoc").DocumentElement.SelectSingleNode("TocEntry"), "Link"));
+				Assert.Equal("/Content/main/c.htm", ImportRun.Attr(run.Xml("Project/TOCs/one1.fltoc").DocumentElement.SelectSingleNode("TocEntry"), "Link"));
+
+				// A second import links the TOCs saved for it.
+				Assert.True(await run.ImportAsync("main.ditamap"));
+				entries = run.Xml("Project/TOCs/main1.fltoc").DocumentElement.SelectNodes("TocEntry");
+				Assert.Equal("/Project/TOCs/one3.fltoc", ImportRun.Attr(entries[1], "Link"));
+				Assert.Equal("/Project/TOCs/one2.fltoc", ImportRun.Attr(entries[2], "Link"));
 			}
 		}
 
@@ -124,21 +132,24 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 		{
 			using (ImportRun run = new ImportRun())
 			{
-				run.Write("main.ditamap", "<map><topicsetref href=\"sets.ditamap#set\"/><anchor id=\"hook\"/><anchor id=\"unused\"/>"
-						+ "<anchorref href=\"#hook\"><topicref href=\"e.dita\"/></anchorref></map>")
-					.Write("sets.ditamap", "<map><topicset id=\"set\" navtitle=\"The set\"><topicref href=\"d.dita\"/></topicset></map>")
-					.Write("d.dita", Topic("d", "Topic D", "<p>d</p>"))
+				run.Write("main.ditamap", "<map><topicsetref href=\"sets/lib.ditamap#set\"/><anchor id=\"hook\"/><anchor id=\"unused\"/><anchor id=\"far\"/>"
+						+ "<anchorref href=\"#hook\"><topicref href=\"e.dita\"/></anchorref><mapref href=\"sub.ditamap\"/></map>")
+					.Write("sub.ditamap", "<map><anchorref href=\"main.ditamap#far\"><topicref href=\"e.dita\"/></anchorref></map>")
+					.Write("sets/lib.ditamap", "<map><topicset id=\"set\" navtitle=\"The set\"><topicref href=\"d.dita\"/></topicset></map>")
+					.Write("sets/d.dita", Topic("d", "Topic D", "<p>d</p>"))
 					.Write("e.dita", Topic("e", "Topic E", "<p>e</p>"));
 
 				Assert.True(await run.ImportAsync("main.ditamap"));
 
 				XmlNode root = run.Xml("Project/TOCs/main.fltoc").DocumentElement;
 				XmlNodeList entries = root.SelectNodes("TocEntry");
-				Assert.Equal(3, entries.Count);
+				Assert.Equal(5, entries.Count);
 				Assert.Equal("The set", ImportRun.Attr(entries[0], "Title"));
+				Assert.Equal("Topic D", ImportRun.Attr(entries[0].SelectSingleNode("TocEntry"), "Title"));
 				Assert.Equal("/Content/main/d.htm", ImportRun.Attr(entries[0].SelectSingleNode("TocEntry"), "Link"));
 				Assert.Equal("/Content/main/e.htm", ImportRun.Attr(entries[1], "Link"));
 				Assert.Equal("/Content/main/e.htm", ImportRun.Attr(entries[2], "Link"));
+				Assert.Equal("/Content/main/e.htm", ImportRun.Attr(entries[3], "Link"));
 				Assert.Null(root.SelectSingleNode("//TocEntry[@anchorid]"));
 			}
 		}

@@ -20,7 +20,8 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 		{
 			ImportRun run = new ImportRun();
 			run.Write("guide.ditamap", "<map" + mapAttributes + "><topicref href=\"a.dita\"/><topicgroup platform=\"linux\"><topicref href=\"b.dita\" product=\"x\"/></topicgroup>"
-				+ "<reltable audience=\"admin\"><relrow><relcell><topicref href=\"a.dita\"/></relcell><relcell><topicref href=\"b.dita#b\"/></relcell></relrow></reltable></map>")
+				+ "<reltable audience=\"admin\"><relrow><relcell><topicref href=\"a.dita\"/></relcell><relcell><topicref href=\"b.dita#b\"/></relcell>"
+				+ "<relcell><topicref keyref=\"ka\"/></relcell></relrow></reltable><keydef keys=\"ka\" href=\"a.dita\"/></map>")
 				.Write("a.dita", Helped("a", "A", "help_one", "<p id=\"p1\" audience=\"admin user\">Hi</p>"))
 				.Write("b.dita", Helped("b", "B", "help_two", "<p>Ho</p>"))
 				.Write("my.css", "p { color: red; }");
@@ -74,6 +75,7 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 				Assert.Equal("Audience.admin", Attr(rel, "/reltable/@TorbeTra:conditions"));
 				Assert.Equal("/Content/guide/a.htm", Attr(rel, "//relcell[1]/topicref/@href"));
 				Assert.Equal("/Content/guide/b.htm#b", Attr(rel, "//relcell[2]/topicref/@href"));
+				Assert.Equal("/Content/guide/a.htm", Attr(rel, "//relcell[3]/topicref/@href"));
 
 				XmlDocument alias = run.Xml("Project/Advanced/guide.flali");
 				Assert.Equal("/Content/guide/a.htm", Attr(alias, "//*[@Name='help_one']/@Link"));

@@ -120,16 +120,29 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 			using (ImportRun run = new ImportRun())
 			{
 				run.Write("guide.ditamap", Map("<keydef keys=\"k1 k2\" href=\"target.dita\"/><keydef keys=\"dup\" href=\"first.dita\"/><keydef keys=\"dup\" href=\"target.dita\"/>"
-						+ "<keydef keys=\"prod\"><topicmeta><keywords><keyword>Widget</keyword></keywords></topicmeta></keydef>", "main"))
-					.Write("main.dita", T("main", "<p><xref keyref=\"k2\"/></p><p><xref keyref=\"dup\"/></p><p>Use <keyword keyref=\"prod\"/></p>"))
+						+ "<keydef keys=\"prod\"><topicmeta><keywords><keyword>Widget</keyword></keywords></topicmeta></keydef><keydef keys=\"logo\" href=\"images/logo.png\"/>"
+						+ "<topicref keyref=\"k1\"/>", "sub/main"))
+					.Write("sub/main.dita", T("main", "<p><xref keyref=\"k2\"/></p><p><xref keyref=\"dup\"/></p><p>Use <keyword keyref=\"prod\"/></p><image keyref=\"logo\"/>"))
+					.Write("images/logo.png", "png")
 					.Write("target.dita", T("target", "<p>t</p>"))
 					.Write("first.dita", T("first", "<p>f</p>"));
 				Assert.True(await run.ImportAsync("guide.ditamap"));
 
-				XmlDocument main = run.Xml("Content/guide/main.htm");
-				Assert.Equal("target.htm", Get(main, "//p[1]/*[local-name()='xref']/@href"));
-				Assert.Equal("first.htm", Get(main, "//p[2]/*[local-name()='xref']/@href"));
+				XmlDocument main = run.Xml("Content/guide/sub/main.htm");
+				Assert.Equal("../target.htm", Get(main, "//p[1]/*[local-name()='xref']/@href"));
+				Assert.Equal("../first.htm", Get(main, "//p[2]/*[local-name()='xref']/@href"));
 				Assert.Equal("Use Widget", Get(main, "//p[3]"));
+				Assert.Equal("../images/logo.png", Get(main, "//img/@src"));
+				Assert.True(run.Exists("Content/guide/images/logo.png"));
+				Assert.DoesNotContain("Missing linked", run.Log);
+
+				// keydefs are resource-only: no TOC entry, and a topic only a keydef reaches is removed.
+				XmlDocument toc = run.Xml("Project/TOCs/guide.fltoc");
+				Assert.Equal(2, toc.SelectNodes("//TocEntry").Count);
+				Assert.Equal("T target", Get(toc, "//TocEntry[1]/@Title"));
+				Assert.Equal("/Content/guide/target.htm", Get(toc, "//TocEntry[1]/@Link"));
+				Assert.True(run.Exists("Content/guide/target.htm"));
+				Assert.False(run.Exists("Content/guide/first.htm"));
 			}
 		}
 
@@ -138,9 +151,10 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 		{
 			using (ImportRun run = new ImportRun())
 			{
-				run.Write("guide.ditamap", Map("<keydef keys=\"lt\" href=\"target.dita\"><topicmeta><linktext>Target topic</linktext></topicmeta></keydef>", "sub/main")
+				run.Write("guide.ditamap", Map("<keydef keys=\"lt\" href=\"target.dita\"><topicmeta><linktext>Target topic</linktext></topicmeta></keydef>"
+						+ "<keydef keys=\"site\" href=\"http://example.com/\" scope=\"external\" format=\"html\"><topicmeta><linktext>Site</linktext></topicmeta></keydef>", "sub/main")
 						.Replace("</map>", "<topicref href=\"lib.dita\" processing-role=\"resource-only\"/></map>"))
-					.Write("sub/main.dita", T("main", "<p>See <term keyref=\"lt\">t</term></p><p conref=\"../lib.dita#lib/lp\"/>"))
+					.Write("sub/main.dita", T("main", "<p>See <term keyref=\"lt\">t</term></p><p conref=\"../lib.dita#lib/lp\"/><p><term keyref=\"site\">s</term></p>"))
 					.Write("target.dita", T("target", "<p>t</p>"))
 					.Write("lib.dita", T("lib", "<p id=\"lp\">Library text</p>"));
 				Assert.True(await run.ImportAsync("guide.ditamap"));
@@ -148,6 +162,7 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 				XmlDocument main = run.Xml("Content/guide/sub/main.htm");
 				Assert.Equal("../target.htm", Get(main, "//p/a/@href"));
 				Assert.Equal("Target topic", Get(main, "//p/a/dfn"));
+				Assert.Equal("http://example.com/", Get(main, "//p[last()]/a/@href"));
 				Assert.Equal("Library text", Get(run.Xml(Snippets + "lib_lp.flsnp"), "//body/p"));
 				Assert.False(run.Exists("Content/guide/lib.htm"));
 				string[] outputs = run.Importer.OutputUrls.Cast<Url>().Select(u => u.Name).ToArray();
