@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using System.Xml;
 
 using TELTATRO.CoreKit;
 using TELTATRO.CssKit;
+using TELTATRO.XmlKit;
 using TELTATRO.CatapultProjectKit;
 using TELTATRO.CatapultDitaImportKit;
 
@@ -56,6 +58,15 @@ namespace DitaImportHost
 				}
 
 				bool ok = await importer.ImportAsync();
+				if (ok)
+				{
+					// The next import reads this list to tell whether it made the master stylesheet.
+					foreach (XmlNode old in importDocument.XmlRoot.LookupChildren("GeneratedFile"))
+						old.RemoveNode();
+					foreach (Url output in importer.OutputUrls)
+						importDocument.XmlRoot.AddChild("GeneratedFile").SetAttribute("Url", output.ToRelative(importUrl.ToFolder()));
+					importDocument.Save();
+				}
 				foreach (Url output in importer.OutputUrls)
 					Console.WriteLine(output.ToRootFrom(project.BaseUrl));
 				return ok ? 0 : 1;
