@@ -27,48 +27,10 @@ namespace DitaImportHost
 
 			try
 			{
-				IUrl folder = ToUrl(args[0], true);
-				CatapultProject project = CatapultProject.Open(folder);
-				bool newProject = project == null;
-				if (newProject)
-					project = CatapultProject.Create(folder, Path.GetFileName(Path.GetFullPath(args[0]).TrimEnd('/')));
-
-				UrlList sources = new UrlList();
-				for (int i = 1; i < args.Length; i++)
-					sources.Add((Url)ToUrl(args[i], false));
-
-				CatapultImportDitaFile importDocument = new CatapultImportDitaFile(project);
-				IUrl importUrl = project.ImportFolder.AddFile(sources[0].GetFileName(), CatapultImportDitaFile.Extension);
-				if (importUrl.DoesFileExist())
-					importDocument.Load(importUrl);
-				else
-					importDocument.SourceUrl = importUrl;
-
 				DitaImporter importer = new DitaImporter();
-				importer.TemporaryProject = project;
-				importer.Project = project;
-				importer.SourceUrls = sources;
-				importer.ImportDocument = importDocument;
-				importer.NewProjectImport = newProject;
-				if (importDocument.Stylesheet != null)
-				{
-					CssStylesheet stylesheet = new CssStylesheet();
-					stylesheet.Load(importDocument.Stylesheet);
-					importer.PrimaryStylesheet = stylesheet;
-				}
-
-				bool ok = await importer.ImportAsync();
-				if (ok)
-				{
-					// The next import reads this list to tell whether it made the master stylesheet.
-					foreach (XmlNode old in importDocument.XmlRoot.LookupChildren("GeneratedFile"))
-						old.RemoveNode();
-					foreach (Url output in importer.OutputUrls)
-						importDocument.XmlRoot.AddChild("GeneratedFile").SetAttribute("Url", output.ToRelative(importUrl.ToFolder()));
-					importDocument.Save();
-				}
+				bool ok = await ImportAsync(importer, args[0], args[1..]);
 				foreach (Url output in importer.OutputUrls)
-					Console.WriteLine(output.ToRootFrom(project.BaseUrl));
+					Console.WriteLine(output.ToRootFrom(importer.Project.BaseUrl));
 				return ok ? 0 : 1;
 			}
 			catch (Exception e)
@@ -76,6 +38,55 @@ namespace DitaImportHost
 				Console.WriteLine(e.Message);
 				return 1;
 			}
+		}
+
+		/// <summary>
+		/// Opens the project in projectFolder (creating it when the folder holds none), sets importer up with the sources
+		/// and the options of Project/Imports/&lt;first source name&gt;.flimpdita, imports, and after a successful import
+		/// saves the generated files into that import file.
+		/// </summary>
+		public static async Task<bool> ImportAsync(DitaImporter importer, string projectFolder, params string[] sourcePaths)
+		{
+			IUrl folder = ToUrl(projectFolder, true);
+			CatapultProject project = CatapultProject.Open(folder);
+			bool newProject = project == null;
+			if (newProject)
+				project = CatapultProject.Create(folder, Path.GetFileName(Path.GetFullPath(projectFolder).TrimEnd('/')));
+
+			UrlList sources = new UrlList();
+			foreach (string path in sourcePaths)
+				sources.Add((Url)ToUrl(path, false));
+
+			CatapultImportDitaFile importDocument = new CatapultImportDitaFile(project);
+			IUrl importUrl = project.ImportFolder.AddFile(sources[0].GetFileName(), CatapultImportDitaFile.Extension);
+			if (importUrl.DoesFileExist())
+				importDocument.Load(importUrl);
+			else
+				importDocument.SourceUrl = importUrl;
+
+			importer.TemporaryProject = project;
+			importer.Project = project;
+			importer.SourceUrls = sources;
+			importer.ImportDocument = importDocument;
+			importer.NewProjectImport = newProject;
+			if (importDocument.Stylesheet != null)
+			{
+				CssStylesheet stylesheet = new CssStylesheet();
+				stylesheet.Load(importDocument.Stylesheet);
+				importer.PrimaryStylesheet = stylesheet;
+			}
+
+			bool ok = await importer.ImportAsync();
+			if (ok)
+			{
+				// The next import reads this list to tell whether it made the master stylesheet.
+				foreach (XmlNode old in importDocument.XmlRoot.LookupChildren("GeneratedFile"))
+					old.RemoveNode();
+				foreach (Url output in importer.OutputUrls)
+					importDocument.XmlRoot.AddChild("GeneratedFile").SetAttribute("Url", output.ToRelative(importUrl.ToFolder()));
+				importDocument.Save();
+			}
+			return ok;
 		}
 
 		private static IUrl ToUrl(string path, bool folder)

@@ -4,16 +4,16 @@ using System.Threading.Tasks;
 using System.Xml;
 
 using TELTATRO.CoreKit;
-using TELTATRO.CssKit;
 using TELTATRO.CatapultProjectKit;
 using TELTATRO.CatapultDitaImportKit;
+using DitaImportHost;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TELTATRO.CatapultDitaImportKit.Tests
 {
 	/// <summary>
-	/// A temp folder with DITA sources and a project, imported the way the host program does it.
+	/// A temp folder with DITA sources and a project, imported through the example host.
 	/// The log lines written during the import are kept in Log.
 	/// </summary>
 	internal sealed class ImportRun : IDisposable
@@ -22,7 +22,7 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 
 		public string Log { get; private set; } = "";
 		public string ProjectFolder { get { return Path.Combine(mFolder, "project"); } }
-		public CatapultProject Project { get; private set; }
+		public CatapultProject Project { get { return Importer.Project; } }
 		public DitaImporter Importer { get; private set; }
 
 		public ImportRun Write(string path, string text)
@@ -42,45 +42,16 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 			return this;
 		}
 
-		/// <summary>Opens or creates the project and runs DitaImporter on the sources, as the example host does.</summary>
+		/// <summary>Runs the sources through the example host's import, as its Main does.</summary>
 		public async Task<bool> ImportAsync(params string[] sources)
 		{
-			IUrl folder = Url(ProjectFolder + "/");
-			Project = CatapultProject.Open(folder);
-			bool newProject = Project == null;
-			if (newProject)
-				Project = CatapultProject.Create(folder, "project");
-
-			UrlList urls = new UrlList();
-			foreach (string s in sources)
-				urls.Add((Url)Url(Path.Combine(mFolder, "src", s)));
-
-			CatapultImportDitaFile importDocument = new CatapultImportDitaFile(Project);
-			IUrl importUrl = Project.ImportFolder.AddFile(urls[0].GetFileName(), CatapultImportDitaFile.Extension);
-			if (importUrl.DoesFileExist())
-				importDocument.Load(importUrl);
-			else
-				importDocument.SourceUrl = importUrl;
-
 			Importer = new DitaImporter();
-			Importer.TemporaryProject = Project;
-			Importer.Project = Project;
-			Importer.SourceUrls = urls;
-			Importer.ImportDocument = importDocument;
-			Importer.NewProjectImport = newProject;
-			if (importDocument.Stylesheet != null)
-			{
-				CssStylesheet css = new CssStylesheet();
-				css.Load(importDocument.Stylesheet);
-				Importer.PrimaryStylesheet = css;
-			}
-
 			TextWriter console = Console.Out;
 			StringWriter log = new StringWriter();
 			Console.SetOut(log);
 			try
 			{
-				return await Importer.ImportAsync();
+				return await Program.ImportAsync(Importer, ProjectFolder, Array.ConvertAll(sources, s => Path.Combine(mFolder, "src", s)));
 			}
 			finally
 			{

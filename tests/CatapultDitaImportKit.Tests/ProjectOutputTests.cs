@@ -154,8 +154,7 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 				Assert.Matches(@"^p \{ color: red; \}\n(.|\n)*h1\.topictitle", run.Text(Css + "my.css"));
 				Assert.Equal("/" + Css + "my.css", run.Xml("project.flprj").DocumentElement.GetAttribute("MasterStylesheet"));
 
-				// Not a new project: the copy gets a unique name; the previous import made the master stylesheet.
-				run.Settings("guide.ditamap", "Stylesheet=\"../../../src/my.css\"", "<GeneratedFile Url=\"../../" + Css + "my.css\"/>");
+				// Not a new project: the copy gets a unique name; the host recorded that the previous import made the master stylesheet.
 				Assert.True(await run.ImportAsync("guide.ditamap"));
 				Assert.Matches(@"^p \{ color: red; \}\n(.|\n)*h1\.topictitle", run.Text(Css + "my1.css"));
 				Assert.Equal("../Resources/Stylesheets/my1.css", Attr(run.Xml("Content/guide/a.htm"), "//link/@href"));
