@@ -456,8 +456,22 @@ namespace TELTATRO.XmlKit
 			using (FileStream stream = File.OpenRead(path))
 			using (XmlReader reader = XmlReader.Create(stream, settings, new Uri(Path.GetFullPath(path)).AbsoluteUri))
 			{
-				doc.PreserveWhitespace = false;
+				doc.PreserveWhitespace = true;
 				doc.Load(reader);
+			}
+			// Indentation goes (the importer walks siblings); a space between inline elements stays, as text.
+			List<XmlNode> blanks = new List<XmlNode>();
+			foreach (XmlNode node in doc.SelectNodes("//text()"))
+			{
+				if (node.NodeType == XmlNodeType.Whitespace)
+					blanks.Add(node);
+			}
+			foreach (XmlNode blank in blanks)
+			{
+				if (blank.Value.Contains('\n'))
+					blank.ParentNode.RemoveChild(blank);
+				else
+					blank.ParentNode.ReplaceChild(doc.CreateTextNode(blank.Value), blank);
 			}
 		}
 

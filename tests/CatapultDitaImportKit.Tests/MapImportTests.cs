@@ -21,14 +21,14 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 			using (ImportRun run = new ImportRun())
 			{
 				run.Write("guide.ditamap", "<map><title>Guide</title><topicref href=\"intro.dita\"/><topicref href=\"sub/setup.dita\"/></map>")
-					.Write("intro.dita", Topic("intro", "Introduction", "<p>Hello <b>world</b></p>"))
+					.Write("intro.dita", Topic("intro", "Introduction", "<p>Hello <b>world</b> <i>again</i></p>"))
 					.Write("sub/setup.dita", Topic("setup", "Setting up", "<p>Run it.</p>"));
 
 				Assert.True(await run.ImportAsync("guide.ditamap"));
 
 				XmlDocument intro = run.Xml("Content/guide/intro.htm");
 				Assert.Equal("Introduction", intro.SelectSingleNode("//body/h1").InnerText);
-				Assert.Equal("Hello world", intro.SelectSingleNode("//body/p").InnerText);
+				Assert.Contains("<p>Hello <b>world</b> <i>again</i></p>", run.Text("Content/guide/intro.htm"));
 				XmlDocument setup = run.Xml("Content/guide/sub/setup.htm");
 				Assert.Equal("Run it.", setup.SelectSingleNode("//body/p").InnerText);
 
