@@ -176,8 +176,11 @@ namespace TELTATRO.CatapultProjectKit
 			return targets;
 		}
 
+		/// <summary>Sets the PrimaryTarget property to the project-root path when that target file exists; says whether it did.</summary>
 		public bool TrySetPrimaryTargetPath(string path)
 		{
+			if (!new Url(mBaseUrl, path.TrimStart('/')).DoesFileExist())
+				return false;
 			SetProjectProperty("PrimaryTarget", path);
 			return true;
 		}

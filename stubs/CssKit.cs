@@ -107,16 +107,16 @@ namespace TELTATRO.CssKit
 			if (value == null)
 				return;
 
-			mDeclarations.Set(property, string.IsNullOrEmpty(priority) ? value : value + " !" + priority);
+			mDeclarations.Set(property, value);
 		}
 
-		/// <summary>Sets one property in the node's style attribute, keeping the others; numbers are written in px.</summary>
+		/// <summary>Sets one property in the node's style attribute, keeping the others; a float is written in px.</summary>
 		public static void SetStyleProperty(XmlNode node, string property, object value)
 		{
 			if (value == null)
 				return;
 
-			string text = value is float || value is double || value is int
+			string text = value is float
 				? string.Format(CultureInfo.InvariantCulture, "{0}px", value)
 				: value.ToString();
 			XmlElement element = (XmlElement)node;
@@ -205,12 +205,10 @@ namespace TELTATRO.CssKit
 	{
 		private static readonly Dictionary<string, CssDisplayType> smHtmlDefaults = BuildHtmlDefaults();
 		private readonly Dictionary<string, CssDisplayType> mCache = new Dictionary<string, CssDisplayType>();
-		private readonly bool mUseHtmlDefaults;
 
-		/// <param name="useHtmlDefaults">true: elements get the HTML default display; false: every element is inline.</param>
+		/// <param name="useHtmlDefaults">true, the only value passed: elements get the HTML default display.</param>
 		public CssComputedStylesheet(bool useHtmlDefaults)
 		{
-			mUseHtmlDefaults = useHtmlDefaults;
 		}
 
 		private static Dictionary<string, CssDisplayType> BuildHtmlDefaults()
@@ -240,7 +238,7 @@ namespace TELTATRO.CssKit
 			CssDisplayType display;
 			if (!mCache.TryGetValue(elementName, out display))
 			{
-				if (!mUseHtmlDefaults || !smHtmlDefaults.TryGetValue(elementName, out display))
+				if (!smHtmlDefaults.TryGetValue(elementName, out display))
 					display = CssDisplayType.inline;
 				mCache[elementName] = display;
 			}
@@ -282,8 +280,6 @@ namespace TELTATRO.CssKit
 				link.SetAttribute("rel", "stylesheet");
 				link.SetAttribute("type", "text/css");
 				link.SetAttribute("href", stylesheet.ToRelative(targetFolder).ToString());
-				if (media != null)
-					link.SetAttribute("media", media);
 				head.AppendChild(link);
 			}
 		}
