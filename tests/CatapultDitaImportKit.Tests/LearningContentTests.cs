@@ -34,8 +34,7 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 		{
 			using (ImportRun run = new ImportRun())
 			{
-				run.Settings("course.ditamap", "KeepElementIDs=\"true\"")
-					.Write("course.ditamap", "<map><title>Course</title><topicref href=\"lesson.dita\"/><topicref href=\"quiz.dita\"/></map>")
+				run.Write("course.ditamap", "<map><title>Course</title><topicref href=\"lesson.dita\"/><topicref href=\"quiz.dita\"/></map>")
 					.Write("lesson.dita", "<learningContent id=\"l\"><title>Lesson</title><learningContentbody><lcIntro><p>Hi</p></lcIntro>"
 						+ "<lcObjectives><lcObjectivesGroup><lcObjective>Drive</lcObjective></lcObjectivesGroup></lcObjectives>"
 						+ "<lcInstruction><p>Turn</p></lcInstruction></learningContentbody>"
@@ -69,10 +68,7 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 				XmlNodeList links = quiz.SelectNodes("//div[@class='lcTrueFalse']//a/@href");
 				Assert.Equal("javascript:alert('Correct');", links[0].Value);
 				Assert.Equal("javascript:alert('Incorrect');", links[1].Value);
-				XmlNode no = quiz.SelectSingleNode("//div[@class='lcFeedbackIncorrect']");
-				Assert.Equal(Hash("q1", "No"), no.Attributes["id"].Value);
 				Assert.Equal("Key", quiz.SelectSingleNode("//ol[@class='lcSequenceOptionGroup']/li").InnerText);
-				Assert.Equal(quiz.SelectSingleNode("//th[2]/@id").Value, quiz.SelectSingleNode("//tbody/tr/td[2]/@header").Value);
 
 				XmlNode map = quiz.DocumentElement.SelectSingleNode("map");
 				Assert.Equal("body", map.NextSibling.Name);

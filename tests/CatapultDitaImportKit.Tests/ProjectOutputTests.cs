@@ -167,8 +167,10 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 		{
 			using (ImportRun run = Sources(""))
 			{
-				run.Settings("guide.ditamap", "KeepSourceLinks=\"true\" KeepElementIDs=\"true\" SaveContentToOneFolder=\"true\"");
+				run.Settings("guide.ditamap", "KeepSourceLinks=\"true\" KeepElementIDs=\"true\" SaveContentToOneFolder=\"true\"")
+					.Write("b.dita", Helped("b", "B", "help_two", "<p id=\"x\">Ho</p><p conref=\"#b/x\"/>"));
 				Assert.True(await run.ImportAsync("guide.ditamap"));
+				Assert.True(run.Exists("Content/guide/b_x.flsnp"));
 
 				XmlDocument a = run.Xml("Content/guide/a.htm");
 				Assert.EndsWith("/src/a.dita", Attr(a, "/html/@TorbeTra:sourceDocument"));

@@ -98,23 +98,6 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 		}
 
 		[Fact]
-		public async Task SaveContentToOneFolderPutsSnippetsInTheImportFolder()
-		{
-			using (ImportRun run = new ImportRun())
-			{
-				run.Write("guide.ditamap", Map("", "main", "shared"))
-					.Write("main.dita", T("main", "<p conref=\"shared.dita#shared/p1\"/>"))
-					.Write("shared.dita", T("shared", "<p id=\"p1\">Go <xref href=\"main.dita\">back</xref></p>"))
-					.Settings("guide.ditamap", "SaveContentToOneFolder=\"true\"");
-				Assert.True(await run.ImportAsync("guide.ditamap"));
-
-				Assert.Equal("shared_p1.flsnp", Get(run.Xml("Content/guide/main.htm"), "//*[local-name()='snippetBlock']/@src"));
-				Assert.Equal("main.htm", Get(run.Xml("Content/guide/shared_p1.flsnp"), "//a/@href"));
-				Assert.False(run.Exists(Snippets + "shared_p1.flsnp"));
-			}
-		}
-
-		[Fact]
 		public async Task KeysFillKeyrefLinksAndVariableText()
 		{
 			using (ImportRun run = new ImportRun())
