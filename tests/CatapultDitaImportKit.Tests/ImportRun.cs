@@ -33,12 +33,12 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 			return this;
 		}
 
-		/// <summary>Writes an import settings file (root attributes and content) for the first source.</summary>
-		public ImportRun Settings(string firstSource, string attributes, string content = "")
+		/// <summary>Writes an import settings file (its root attributes) for the first source.</summary>
+		public ImportRun Settings(string firstSource, string attributes)
 		{
 			Directory.CreateDirectory(Path.Combine(ProjectFolder, "Project", "Imports"));
 			File.WriteAllText(Path.Combine(ProjectFolder, "Project", "Imports", Path.GetFileNameWithoutExtension(firstSource) + ".flimpdita"),
-				"<CatapultImportDita " + attributes + ">" + content + "</CatapultImportDita>");
+				"<CatapultImportDita " + attributes + " />");
 			return this;
 		}
 
