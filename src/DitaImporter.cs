@@ -2668,8 +2668,7 @@ namespace TELTATRO.CatapultDitaImportKit
 		{
 			XmlNodeList conrefs = XmlNodeWrapper.LookupDescendantsWithAttribute(ditaroot, null, "conref", null);
 			// Walks the conref list from the end so that replacing a node never disturbs an entry
-			// still waiting in the list. A single missing referenced file ends the whole walk, not
-			// only that element.
+			// still waiting in the list. An element whose referenced file is missing is skipped.
 			for(int idx = conrefs.Count; idx > 0; idx--)
 			{
 				XmlNode conrefChild = conrefs[idx - 1];
@@ -2686,7 +2685,7 @@ namespace TELTATRO.CatapultDitaImportKit
 							mMissingLinkUrls[url] = url;
 						}
 
-						return;
+						continue;
 					}
 					
 					string id = GetIdFromFragment(url.Fragment);

@@ -87,10 +87,12 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 			{
 				run.Write("guide.ditamap", Map("", "main", "shared"))
 					.Write("main.dita", T("main", "<p conref=\"nope.dita#n/p1\"/><p conref=\"nope.dita#n/p1\"/>"
-						+ "<ul><li conref=\"shared.dita#shared/p1\" conrefend=\"shared.dita#shared/p1\"/></ul>"))
-					.Write("shared.dita", T("shared", "<p id=\"p1\">x</p>"));
+						+ "<ul><li conref=\"shared.dita#shared/p1\" conrefend=\"shared.dita#shared/p1\"/></ul>"
+						+ "<p><keyword conref=\"shared.dita#shared/k1\"/><keyword conref=\"nope.dita#n/k\"/></p>"))
+					.Write("shared.dita", T("shared", "<p id=\"p1\">x<keyword id=\"k1\">Widget</keyword></p>"));
 				Assert.True(await run.ImportAsync("guide.ditamap"));
 
+				Assert.Equal("Widget", Get(run.Xml("Content/guide/main.htm"), "//p/span[@class='keyword']"));
 				Assert.Single(Regex.Matches(run.Log, "Missing linked .*nope\\.dita#n/p1"));
 				Assert.Contains("Reference must match target", run.Log);
 				Assert.True(run.Exists("Content/guide/main.htm"));
