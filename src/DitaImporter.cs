@@ -2748,6 +2748,7 @@ namespace TELTATRO.CatapultDitaImportKit
 				if (pushBefore != null && XmlNodeWrapper.GetAttributeString(pushBefore, "conaction", null, true) == "pushbefore")
 				{
 					string elementname = string.Format("{0}_{1}", id, "pushbefore");
+					XmlNodeWrapper.SetAttribute(htmlNode.PreviousSibling, "id", elementname);
 					this.ProcessConaction(pushBefore, matchingchild, currentUrl, elementname, snippets, InsertWhere.BeforeNode);
 				}
 				if (pushAfter != null && XmlNodeWrapper.GetAttributeString(pushAfter, "conaction", null, true) == "pushafter") 

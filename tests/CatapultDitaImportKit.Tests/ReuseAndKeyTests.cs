@@ -56,7 +56,7 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 			{
 				run.Write("guide.ditamap", Map("<keydef keys=\"k\" href=\"shared.dita\"/>", "shared", "main"))
 					.Write("main.dita", T("main", "<ul><li conref=\"shared.dita#shared/l1\" conrefend=\"shared.dita#shared/l3\"/></ul>"
-						+ "<ol><li conaction=\"mark\" conref=\"shared.dita#shared/s2\"/><li conaction=\"pushafter\">Pushed</li></ol>"
+						+ "<ol><li conaction=\"pushbefore\">Before</li><li conaction=\"mark\" conref=\"shared.dita#shared/s2\"/><li conaction=\"pushafter\">Pushed</li></ol>"
 						+ "<p conkeyref=\"k/p2\"/><section conref=\"whole.dita#whole\"/>"
 						+ "<table><tgroup cols=\"1\"><tbody><row conref=\"shared.dita#shared/r1\"/></tbody></tgroup></table>"))
 					.Write("shared.dita", T("shared", "<ul><li id=\"l1\">a</li><li id=\"l2\">b</li><li id=\"l3\">c</li><li>d</li></ul>"
@@ -70,6 +70,8 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 				Assert.Equal("d", Get(shared, "//ul/li"));
 				Assert.Equal("../Resources/Snippets/main_s2_pushafter.flsnp", Get(shared, "//ol/li/following-sibling::*[local-name()='snippetBlock']/@src"));
 				Assert.Equal("Pushed", Get(run.Xml(Snippets + "main_s2_pushafter.flsnp"), "//body/li"));
+				Assert.Equal("../Resources/Snippets/main_s2_pushbefore.flsnp", Get(shared, "//ol/li/preceding-sibling::*[local-name()='snippetBlock']/@src"));
+				Assert.Equal("Before", Get(run.Xml(Snippets + "main_s2_pushbefore.flsnp"), "//body/li"));
 
 				XmlDocument main = run.Xml("Content/guide/main.htm");
 				Assert.Equal("../Resources/Snippets/shared_p2.flsnp", Get(main, "/html/body/*[local-name()='snippetBlock'][1]/@src"));
