@@ -4411,6 +4411,7 @@ namespace TELTATRO.CatapultDitaImportKit
 				XmlNode container_node = XmlNodeWrapper.AddChild(list_type, "li");
 				XmlNode href_node = XmlNodeWrapper.AddChild(XmlNodeWrapper.AddChild(container_node, "strong"), "a");
 
+				mCurrentOutputFile = outputUrl;
 				string href_link = GetRelativeOutputLink(new Url(child_url));
 
 				XmlNodeWrapper.SetAttributeString(href_node, "href", href_link, true);
@@ -4437,6 +4438,7 @@ namespace TELTATRO.CatapultDitaImportKit
 				XmlNodeWrapper.SetAttributeString(familylinks_node, "class", "familylinks", true);
 				mConvertedTagList["familylinks"] = string.Format("{0}.familylinks", familylinks_node.Name);
 
+				mCurrentOutputFile = learning_output_url;
 				AddLearningRelatedLink(familylinks_node, "parentlink", ResourceStrings.Get(35, "Parent topic:"), url);
 				// Previous and next links are added only inside a learningObject that started with
 				// an overview.
