@@ -4392,9 +4392,8 @@ namespace TELTATRO.CatapultDitaImportKit
 				if (child_href != null && !child_url.DoesFileExist())
 				{
 					LogCurrentFileWarning(ResourceStrings.Get(19, "Linked DITA file does not exist: {0}"), 150042, child_href);
-					// One missing child file stops the whole sequence. Earlier children may
-					// already have been saved.
-					return;
+					// Only the missing child is skipped.
+					continue;
 				}
 				
 				IUrl learning_output_url = GetOutputUrl(child_url);

@@ -122,7 +122,7 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 			using (ImportRun run = new ImportRun())
 			{
 				Topics(run, "lo", "Lesson", "grp", "Group", "ov", "Overview", "co", "Content", "su", "Summary")
-					.Write("m.ditamap", "<learningMap><learningObject href=\"lo.dita\"><learningContentRef href=\"co.dita\"/>"
+					.Write("m.ditamap", "<learningMap><learningObject href=\"lo.dita\"><learningContentRef href=\"co.dita\"/><learningContentRef href=\"gone.dita\"/>"
 						+ "<learningSummaryRef href=\"su.dita\"/><learningContentRef href=\"sub/s2.dita\"/></learningObject>"
 						+ "<learningGroup href=\"grp.dita\"><learningOverviewRef href=\"ov.dita\"/></learningGroup></learningMap>");
 				run.Write("sub/s2.dita", "<topic id=\"s2\"><title>Sub</title><body/></topic>");
