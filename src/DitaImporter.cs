@@ -4418,7 +4418,7 @@ namespace TELTATRO.CatapultDitaImportKit
 				if (learning_short_desc != null)
 				{
 					XmlNodeWrapper.AddChild(container_node, "br");
-					container_node.InnerXml += learning_short_desc.InnerText;
+					container_node.AppendChild(container_node.OwnerDocument.CreateTextNode(learning_short_desc.InnerText));
 				}
 				any_children = true;
 				

@@ -302,7 +302,7 @@ namespace TELTATRO.CoreKit
 			if (mScheme != null && mScheme != "resources")
 				return false;
 			string path = ToFileSystemPath();
-			return IsFolder ? Directory.Exists(path) : File.Exists(path);
+			return File.Exists(path);
 		}
 
 		public string GetFileName()

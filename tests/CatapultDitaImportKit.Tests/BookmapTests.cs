@@ -122,15 +122,16 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 			using (ImportRun run = new ImportRun())
 			{
 				Topics(run, "lo", "Lesson", "grp", "Group", "ov", "Overview", "co", "Content", "su", "Summary")
-					.Write("m.ditamap", "<learningMap><learningObject href=\"lo.dita\"><learningContentRef href=\"co.dita\"/><learningContentRef href=\"gone.dita\"/>"
+					.Write("m.ditamap", "<learningMap><learningObject href=\"lo.dita\"><learningContentRef href=\"co.dita\"/><learningContentRef href=\"gone.dita\"/><!-- c -->"
 						+ "<learningSummaryRef href=\"su.dita\"/><learningContentRef href=\"sub/s2.dita\"/></learningObject>"
 						+ "<learningGroup href=\"grp.dita\"><learningOverviewRef href=\"ov.dita\"/></learningGroup></learningMap>");
-				run.Write("sub/s2.dita", "<topic id=\"s2\"><title>Sub</title><body/></topic>");
+				run.Write("sub/s2.dita", "<topic id=\"s2\"><title>Sub</title><shortdesc>Tips &amp; tricks</shortdesc><body/></topic>");
 
 				Assert.True(await run.ImportAsync("m.ditamap"));
 
 				Assert.Equal(3, run.Xml("Content/m/lo.htm").SelectNodes("//div[@class='related-links']/ul/li").Count);
 				Assert.Equal("sub/s2.htm", run.Xml("Content/m/lo.htm").SelectSingleNode("//ul/li[3]/strong/a/@href").Value);
+				Assert.Equal("SubTips & tricks", run.Xml("Content/m/lo.htm").SelectSingleNode("//ul/li[3]").InnerText);
 				Assert.Equal("lo.htm", run.Xml("Content/m/co.htm").SelectSingleNode("//div[@class='parentlink']/a/@href").Value);
 				Assert.Equal("../lo.htm", run.Xml("Content/m/sub/s2.htm").SelectSingleNode("//div[@class='parentlink']/a/@href").Value);
 				Assert.Equal(1, run.Xml("Content/m/grp.htm").SelectNodes("//div[@class='related-links']/ol/li").Count);
