@@ -1037,6 +1037,7 @@ namespace TELTATRO.CatapultDitaImportKit
 						break;
 					case "frontmatter":
 					case "backmatter":
+					case "appendices":
 						// nothing to do here, but we still want to toss it through the appropriate switch block
 						ProcessDitaBookmap(child, flroot);
 						break;

@@ -23,7 +23,7 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 					.Write("book.ditamap", "<bookmap><booktitle><mainbooktitle>Book</mainbooktitle></booktitle>"
 						+ "<frontmatter><booklists><toc/><indexlist/></booklists></frontmatter>"
 						+ "<chapter href=\"ch1.dita\"><topicref href=\"ch1sub.dita\"/></chapter><chapter href=\"ch2.dita\"/>"
-						+ "<appendix href=\"appa.dita\"/>"
+						+ "<appendices><appendix href=\"appa.dita\"/></appendices>"
 						+ "<backmatter><topichead navtitle=\"Extras\"><topicref href=\"notes.dita\"><topicmeta><navtitle>Nav</navtitle></topicmeta></topicref></topichead></backmatter></bookmap>");
 
 				Assert.True(await run.ImportAsync("book.ditamap"));
