@@ -975,8 +975,8 @@ namespace TELTATRO.CatapultDitaImportKit
 			body_node.InnerXml = body_node.InnerXml + afterHeadXML + beforeTailXML;
 
 			SaveConvertedTopic(doc, urOut);
-			mOutputUrls.Add(urOut.ToUrl());
-			mOutputTopicsToPatch.Add(urOut, urOut);
+			mOutputUrls.AddUnique(urOut.ToUrl());
+			mOutputTopicsToPatch[urOut] = urOut;
 		}
 
 		protected void ProcessBookLists(XmlNode child, XmlNode flroot)

@@ -25,8 +25,10 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 						+ "<chapter href=\"ch1.dita\"><topicref href=\"ch1sub.dita\"/></chapter><chapter href=\"ch2.dita\"/>"
 						+ "<appendices><appendix href=\"appa.dita\"/></appendices>"
 						+ "<backmatter><topichead navtitle=\"Extras\"><topicref href=\"notes.dita\"><topicmeta><navtitle>Nav</navtitle></topicmeta></topicref></topichead></backmatter></bookmap>");
+				run.Write("book2.ditamap", "<bookmap><frontmatter><booklists><toc/></booklists></frontmatter></bookmap>");
 
-				Assert.True(await run.ImportAsync("book.ditamap"));
+				Assert.True(await run.ImportAsync("book.ditamap", "book2.ditamap"));
+				Assert.Single(run.Importer.OutputUrls, (CoreKit.Url u) => u.Name == "toc.htm");
 
 				XmlNodeList entries = run.Xml("Project/TOCs/book.fltoc").DocumentElement.SelectNodes("TocEntry");
 				Assert.Equal(6, entries.Count);
