@@ -118,7 +118,7 @@ namespace TELTATRO.CatapultDitaImportKit
 							mParsedKeywords.Add(GetFullKeyword());
 							seeKeyword = "{seealso}";
 						}
-						string itEntry = string.Format("{0}{1}{2}{3}", "{nopage}", GetFullKeyword(), seeKeyword, ConvertInnerText(childNode.InnerText));
+						string itEntry = string.Format("{0}{1}{2}{3}", "{nopage}", GetFullKeyword(), seeKeyword, ParseInnerIndexLink(childNode));
 						mParsedKeywords.Add(itEntry);
 					}
 					else

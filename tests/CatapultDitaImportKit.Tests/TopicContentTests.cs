@@ -33,9 +33,11 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 		{
 			using ImportRun run = new ImportRun();
 			string t = await Convert(run, "<body><p><indexterm>A<index-see>B</index-see></indexterm><indexterm>C<index-see-also>D</index-see-also></indexterm>"
-				+ "<indexterm>E:F;G</indexterm><keyword>W</keyword></p></body>");
+				+ "<indexterm>E:F;G</indexterm><keyword>W</keyword>"
+				+ "<indexterm>Cars<index-see>Vehicles<indexterm>Sedans</indexterm></index-see></indexterm></p></body>");
 			Assert.Contains("term=\"{nopage}A{see}B\" /><TorbeTra:keyword term=\"C;{nopage}C{seealso}D\" /><TorbeTra:keyword term=\"E\\:F\\;G\" />"
 				+ "<TorbeTra:keyword term=\"W\" /><span class=\"keyword\">W</span>", t);
+			Assert.Contains("term=\"{nopage}Cars{see}Vehicles:Sedans\"", t);
 		}
 
 		[Fact]
