@@ -1403,6 +1403,7 @@ namespace TELTATRO.CatapultDitaImportKit
 			mOutputUrls.AddUnique(urAliasFile);
 
 			Url urCSHFile = new Url(mTemporaryProject.HeaderFileFolder, mImportName, CatapultHeaderFile.Extension);
+			urCSHFile = (Url)GetUniqueFilename(urCSHFile);
 			FileSystem.Shared.TryWriteToDisk(headerFile.ToStream(), urCSHFile);
 			mOutputUrls.AddUnique(urCSHFile);
 		}

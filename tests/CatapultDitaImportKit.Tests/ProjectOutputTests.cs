@@ -138,7 +138,7 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 				Assert.Null(Attr(run.Xml("Project/Targets/WebHelp.fltar"), "/*/@MasterPage"));
 
 				foreach (string file in new[] { Css + "guide1.css", "Project/TOCs/guide1.fltoc", "Project/ConditionTagSets/Audience1.flcts",
-					"Project/RelationshipTables/reltable11.flrtb", "Project/Advanced/guide1.flali" })
+					"Project/RelationshipTables/reltable11.flrtb", "Project/Advanced/guide1.flali", "Project/Advanced/guide1.h" })
 					Assert.True(run.Exists(file), file);
 				Assert.Equal("../Resources/Stylesheets/guide1.css", Attr(run.Xml("Content/guide/a.htm"), "//link/@href"));
 			}
