@@ -977,8 +977,8 @@ namespace TELTATRO.CatapultDitaImportKit
 			body_node.InnerXml = body_node.InnerXml + afterHeadXML + beforeTailXML;
 
 			SaveConvertedTopic(doc, urOut);
-			mOutputUrls.Add(urOut.ToUrl());
-			mOutputTopicsToPatch.Add(urOut, urOut);
+			mOutputUrls.AddUnique(urOut.ToUrl());
+			mOutputTopicsToPatch[urOut] = urOut;
 		}
 
 		protected void ProcessBookLists(XmlNode child, XmlNode flroot)
@@ -1039,6 +1039,7 @@ namespace TELTATRO.CatapultDitaImportKit
 						break;
 					case "frontmatter":
 					case "backmatter":
+					case "appendices":
 						// nothing to do here, but we still want to toss it through the appropriate switch block
 						ProcessDitaBookmap(child, flroot);
 						break;
@@ -1406,6 +1407,7 @@ namespace TELTATRO.CatapultDitaImportKit
 			mOutputUrls.AddUnique(urAliasFile);
 
 			Url urCSHFile = new Url(mTemporaryProject.HeaderFileFolder, mImportName, CatapultHeaderFile.Extension);
+			urCSHFile = (Url)GetUniqueFilename(urCSHFile);
 			FileSystem.Shared.TryWriteToDisk(headerFile.ToStream(), urCSHFile);
 			mOutputUrls.AddUnique(urCSHFile);
 		}
@@ -2673,8 +2675,7 @@ namespace TELTATRO.CatapultDitaImportKit
 		{
 			XmlNodeList conrefs = XmlNodeWrapper.LookupDescendantsWithAttribute(ditaroot, null, "conref", null);
 			// Walks the conref list from the end so that replacing a node never disturbs an entry
-			// still waiting in the list. A single missing referenced file ends the whole walk, not
-			// only that element.
+			// still waiting in the list. An element whose referenced file is missing is skipped.
 			for(int idx = conrefs.Count; idx > 0; idx--)
 			{
 				XmlNode conrefChild = conrefs[idx - 1];
@@ -2691,7 +2692,7 @@ namespace TELTATRO.CatapultDitaImportKit
 							mMissingLinkUrls[url] = url;
 						}
 
-						return;
+						continue;
 					}
 					
 					string id = GetIdFromFragment(url.Fragment);
@@ -2754,6 +2755,7 @@ namespace TELTATRO.CatapultDitaImportKit
 				if (pushBefore != null && XmlNodeWrapper.GetAttributeString(pushBefore, "conaction", null, true) == "pushbefore")
 				{
 					string elementname = string.Format("{0}_{1}", id, "pushbefore");
+					XmlNodeWrapper.SetAttribute(htmlNode.PreviousSibling, "id", elementname);
 					this.ProcessConaction(pushBefore, matchingchild, currentUrl, elementname, snippets, InsertWhere.BeforeNode);
 				}
 				if (pushAfter != null && XmlNodeWrapper.GetAttributeString(pushAfter, "conaction", null, true) == "pushafter") 
@@ -4404,9 +4406,8 @@ namespace TELTATRO.CatapultDitaImportKit
 				if (child_href != null && !child_url.DoesFileExist())
 				{
 					LogCurrentFileWarning(ResourceStrings.Get(19, "Linked DITA file does not exist: {0}"), 150042, child_href);
-					// One missing child file stops the whole sequence. Earlier children may
-					// already have been saved.
-					return;
+					// Only the missing child is skipped.
+					continue;
 				}
 				
 				IUrl learning_output_url = GetOutputUrl(child_url);
@@ -4423,6 +4424,7 @@ namespace TELTATRO.CatapultDitaImportKit
 				XmlNode container_node = XmlNodeWrapper.AddChild(list_type, "li");
 				XmlNode href_node = XmlNodeWrapper.AddChild(XmlNodeWrapper.AddChild(container_node, "strong"), "a");
 
+				mCurrentOutputFile = outputUrl;
 				string href_link = GetRelativeOutputLink(new Url(child_url));
 
 				XmlNodeWrapper.SetAttributeString(href_node, "href", href_link, true);
@@ -4430,7 +4432,7 @@ namespace TELTATRO.CatapultDitaImportKit
 				if (learning_short_desc != null)
 				{
 					XmlNodeWrapper.AddChild(container_node, "br");
-					container_node.InnerXml += learning_short_desc.InnerText;
+					container_node.AppendChild(container_node.OwnerDocument.CreateTextNode(learning_short_desc.InnerText));
 				}
 				any_children = true;
 				
@@ -4449,6 +4451,7 @@ namespace TELTATRO.CatapultDitaImportKit
 				XmlNodeWrapper.SetAttributeString(familylinks_node, "class", "familylinks", true);
 				mConvertedTagList["familylinks"] = string.Format("{0}.familylinks", familylinks_node.Name);
 
+				mCurrentOutputFile = learning_output_url;
 				AddLearningRelatedLink(familylinks_node, "parentlink", ResourceStrings.Get(35, "Parent topic:"), url);
 				// Previous and next links are added only inside a learningObject that started with
 				// an overview.

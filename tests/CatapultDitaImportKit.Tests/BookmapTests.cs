@@ -23,10 +23,12 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 					.Write("book.ditamap", "<bookmap><booktitle><mainbooktitle>Book</mainbooktitle></booktitle>"
 						+ "<frontmatter><booklists><toc/><indexlist/></booklists></frontmatter>"
 						+ "<chapter href=\"ch1.dita\"><topicref href=\"ch1sub.dita\"/></chapter><chapter href=\"ch2.dita\"/>"
-						+ "<appendix href=\"appa.dita\"/>"
+						+ "<appendices><appendix href=\"appa.dita\"/></appendices>"
 						+ "<backmatter><topichead navtitle=\"Extras\"><topicref href=\"notes.dita\"><topicmeta><navtitle>Nav</navtitle></topicmeta></topicref></topichead></backmatter></bookmap>");
+				run.Write("book2.ditamap", "<bookmap><frontmatter><booklists><toc/></booklists></frontmatter></bookmap>");
 
-				Assert.True(await run.ImportAsync("book.ditamap"));
+				Assert.True(await run.ImportAsync("book.ditamap", "book2.ditamap"));
+				Assert.Single(run.Importer.OutputUrls, (CoreKit.Url u) => u.Name == "toc.htm");
 
 				XmlNodeList entries = run.Xml("Project/TOCs/book.fltoc").DocumentElement.SelectNodes("TocEntry");
 				Assert.Equal(6, entries.Count);
@@ -122,13 +124,18 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 			using (ImportRun run = new ImportRun())
 			{
 				Topics(run, "lo", "Lesson", "grp", "Group", "ov", "Overview", "co", "Content", "su", "Summary")
-					.Write("m.ditamap", "<learningMap><learningObject href=\"lo.dita\"><learningContentRef href=\"co.dita\"/>"
-						+ "<learningSummaryRef href=\"su.dita\"/></learningObject>"
+					.Write("m.ditamap", "<learningMap><learningObject href=\"lo.dita\"><learningContentRef href=\"co.dita\"/><learningContentRef href=\"gone.dita\"/><!-- c -->"
+						+ "<learningSummaryRef href=\"su.dita\"/><learningContentRef href=\"sub/s2.dita\"/></learningObject>"
 						+ "<learningGroup href=\"grp.dita\"><learningOverviewRef href=\"ov.dita\"/></learningGroup></learningMap>");
+				run.Write("sub/s2.dita", "<topic id=\"s2\"><title>Sub</title><shortdesc>Tips &amp; tricks</shortdesc><body/></topic>");
 
 				Assert.True(await run.ImportAsync("m.ditamap"));
 
-				Assert.Equal(2, run.Xml("Content/m/lo.htm").SelectNodes("//div[@class='related-links']/ul/li").Count);
+				Assert.Equal(3, run.Xml("Content/m/lo.htm").SelectNodes("//div[@class='related-links']/ul/li").Count);
+				Assert.Equal("sub/s2.htm", run.Xml("Content/m/lo.htm").SelectSingleNode("//ul/li[3]/strong/a/@href").Value);
+				Assert.Equal("SubTips & tricks", run.Xml("Content/m/lo.htm").SelectSingleNode("//ul/li[3]").InnerText);
+				Assert.Equal("lo.htm", run.Xml("Content/m/co.htm").SelectSingleNode("//div[@class='parentlink']/a/@href").Value);
+				Assert.Equal("../lo.htm", run.Xml("Content/m/sub/s2.htm").SelectSingleNode("//div[@class='parentlink']/a/@href").Value);
 				Assert.Equal(1, run.Xml("Content/m/grp.htm").SelectNodes("//div[@class='related-links']/ol/li").Count);
 				foreach (string id in new string[] { "co", "su", "ov" })
 				{
