@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Xml;
 using System.Xml.Xsl;
@@ -1013,7 +1014,7 @@ namespace TELTATRO.CatapultDitaImportKit
 				if (refnode != null && ditaroot.Name == refnode.Name)
 				{
 					PushCurrentInFile(srcMap);
-					ProcessDitaMap(refnode, flroot);
+					ProcessDitaBookmap(refnode, flroot);
 					PopCurrentInFile();
 					return;
 				}
@@ -2560,7 +2561,7 @@ namespace TELTATRO.CatapultDitaImportKit
 				if (key != null)
 				{
 					string keysLink = key.Link;
-					if (key.Link.Contains("#"))
+					if (key.Link.Contains("#") && keyparts.Length > 1)
 					{
 						keysLink = key.Link.Split(new char[] { '#' })[0];
 					}
@@ -2572,8 +2573,8 @@ namespace TELTATRO.CatapultDitaImportKit
 					}
 					addAttribute = keylist.ToString();
 					// Without a '#', the last '/' becomes the fragment separator. A single-part
-					// conkeyref contains no '/', which makes LastIndexOf return -1.
-					if(!addAttribute.Contains("#"))
+					// conkeyref uses the key's link as it is.
+					if(keyparts.Length > 1 && !addAttribute.Contains("#"))
 					{
 						StringBuilder sb = new StringBuilder(addAttribute);
 						int index = addAttribute.LastIndexOf('/');
@@ -3188,10 +3189,10 @@ namespace TELTATRO.CatapultDitaImportKit
 			if (!m.Success)
 				return null;
 
-			float num = float.Parse(m.Groups[1].Value) * factor;
+			float num = float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) * factor;
 			string suffix = m.Groups[3].Value;
 
-			return ((float)num).ToString() + suffix;
+			return ((float)num).ToString(CultureInfo.InvariantCulture) + suffix;
 		}
 
 		protected string GetTitleXmlStyleName(XmlNode ditaroot)
@@ -3235,8 +3236,8 @@ namespace TELTATRO.CatapultDitaImportKit
 
 		/// <summary>
 		/// Takes the last path step of a fragment as the element id: "#t1/p2" gives "p2" and "#p2"
-		/// gives "p2". The fragment must be non-null and start with '#', because the first
-		/// character is always dropped.
+		/// gives "p2". The fragment must be non-null, and its first character ('#') is dropped;
+		/// an empty fragment gives an empty id.
 		/// </summary>
 		protected string GetIdFromFragment(string fragment)
 		{
@@ -3244,7 +3245,7 @@ namespace TELTATRO.CatapultDitaImportKit
 			if (i != -1)
 				fragment = string.Format("#{0}", fragment.Substring(i + 1));
           
-			return fragment.Substring(1);
+			return fragment.Length > 0 ? fragment.Substring(1) : fragment;
 		}
 
 		protected string GetTag(string longname)
@@ -3928,7 +3929,12 @@ namespace TELTATRO.CatapultDitaImportKit
 											if (!string.IsNullOrEmpty(newLink))
 											{
 												link = newLink;
+												workingLink = url;
 												index++;
+											}
+											else
+											{
+												keepGoing = false;
 											}
 										}
 										else // issue warning because the map has issues...
@@ -4766,10 +4772,9 @@ namespace TELTATRO.CatapultDitaImportKit
 				// Search for the dita/xml files in the url list
 				if (file.HasExtensionIn("ditamap"))
 				{
-					// Keys and anchors are scoped to each top-level map, so keys from one map do
-					// not resolve in another.
+					// Keys are scoped to each top-level map, so keys from one map do not resolve in
+					// another. Anchors are kept by TOC file for all maps.
 					mKeyManager = new DitaKeyManager();
-					mAnchorManager = new DitaAnchorManager();
 					PushCurrentInFile(file);
 					ProcessDitaMap(file);
 					PopCurrentInFile();

@@ -97,6 +97,7 @@ namespace TELTATRO.CatapultDitaImportKit
 			}
 
 			string currentText = null;
+			bool pushed = false;
 			foreach (XmlNode childNode in ditaroot.ChildNodes)
 			{
 				if (childNode is XmlText)
@@ -104,9 +105,15 @@ namespace TELTATRO.CatapultDitaImportKit
 					currentText += ConvertInnerText(childNode.InnerText);
 					// The text is pushed as a parent level only when something other than a
 					// processing instruction follows it, because only then can child terms need
-					// it.
+					// it. Later text of the same term replaces that one level.
 					if (childNode.NextSibling != null && childNode.NextSibling.NodeType != XmlNodeType.ProcessingInstruction)
-						mTerms.Add(currentText);
+					{
+						if (pushed)
+							mTerms[mTerms.Count - 1] = currentText;
+						else
+							mTerms.Add(currentText);
+						pushed = true;
+					}
 				}
 				else if (childNode is XmlElement)
 				{
@@ -133,7 +140,8 @@ namespace TELTATRO.CatapultDitaImportKit
 					return currentText;
 				// Pops the level pushed above, so the stack is back to its state on entry when the
 				// recursion returns.
-				mTerms.RemoveAt(mTerms.Count - 1);
+				if (pushed)
+					mTerms.RemoveAt(mTerms.Count - 1);
 			}
 
 			return mParsedKeywords.ToString();

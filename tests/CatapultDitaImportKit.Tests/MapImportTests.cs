@@ -139,7 +139,7 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 					.Write("sets/d.dita", Topic("d", "Topic D", "<p>d</p>"))
 					.Write("e.dita", Topic("e", "Topic E", "<p>e</p>"));
 
-				Assert.True(await run.ImportAsync("main.ditamap"));
+				Assert.True(await run.ImportAsync("main.ditamap", "sets/lib.ditamap"));
 
 				XmlNode root = run.Xml("Project/TOCs/main.fltoc").DocumentElement;
 				XmlNodeList entries = root.SelectNodes("TocEntry");

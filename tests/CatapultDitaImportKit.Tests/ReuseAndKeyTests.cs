@@ -54,10 +54,10 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 		{
 			using (ImportRun run = new ImportRun())
 			{
-				run.Write("guide.ditamap", Map("<keydef keys=\"k\" href=\"shared.dita\"/>", "shared", "main"))
+				run.Write("guide.ditamap", Map("<keydef keys=\"k\" href=\"shared.dita\"/><keydef keys=\"kf\" href=\"shared.dita#shared/p2\"/>", "shared", "main"))
 					.Write("main.dita", T("main", "<ul><li conref=\"shared.dita#shared/l1\" conrefend=\"shared.dita#shared/l3\"/></ul>"
 						+ "<ol><li conaction=\"pushbefore\">Before</li><li conaction=\"mark\" conref=\"shared.dita#shared/s2\"/><li conaction=\"pushafter\">Pushed</li></ol>"
-						+ "<p conkeyref=\"k/p2\"/><section conref=\"whole.dita#whole\"/>"
+						+ "<p conkeyref=\"k/p2\"/><p conkeyref=\"kf\"/><section conref=\"whole.dita#whole\"/>"
 						+ "<table><tgroup cols=\"1\"><tbody><row conref=\"shared.dita#shared/r1\"/></tbody></tgroup></table>"))
 					.Write("shared.dita", T("shared", "<ul><li id=\"l1\">a</li><li id=\"l2\">b</li><li id=\"l3\">c</li><li>d</li></ul>"
 						+ "<ol><li id=\"s2\">s</li></ol><p id=\"p2\">Keyed</p>"
@@ -75,7 +75,8 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 
 				XmlDocument main = run.Xml("Content/guide/main.htm");
 				Assert.Equal("../Resources/Snippets/shared_p2.flsnp", Get(main, "/html/body/*[local-name()='snippetBlock'][1]/@src"));
-				Assert.Equal("../Resources/Snippets/whole_whole.flsnp", Get(main, "/html/body/*[local-name()='snippetBlock'][2]/@src"));
+				Assert.Equal("../Resources/Snippets/shared_p2.flsnp", Get(main, "/html/body/*[local-name()='snippetBlock'][2]/@src"));
+				Assert.Equal("../Resources/Snippets/whole_whole.flsnp", Get(main, "/html/body/*[local-name()='snippetBlock'][3]/@src"));
 				Assert.Equal("../../guide/shared.htm", Get(run.Xml(Snippets + "whole_whole.flsnp"), "//a/@href"));
 				Assert.Equal("cell", Get(main, "//table//td"));
 				Assert.False(run.Exists(Snippets + "shared_r1.flsnp"));

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -23,9 +24,10 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 		{
 			using ImportRun run = new ImportRun();
 			string t = await Convert(run, "<prolog><metadata><keywords><keyword>K</keyword><indexterm>L<indexterm>M</indexterm></indexterm></keywords></metadata></prolog>"
-				+ "<body><p>x<indexterm>Parent<indexterm>Child</indexterm></indexterm></p></body>");
+				+ "<body><p>x<indexterm>Parent<indexterm>Child</indexterm></indexterm></p><p><indexterm>Cars<indexterm>Sedans <b>new</b></indexterm>"
+				+ "<indexterm>Coupes</indexterm></indexterm><indexterm>Tr<!-- c -->ucks<indexterm>Vans</indexterm></indexterm></p></body>");
 			Assert.Contains("<h1 class=\"topictitle\"><TorbeTra:keyword term=\"K;L:M\" />T</h1>", t);
-			Assert.Contains("<p>x<TorbeTra:keyword term=\"Parent:Child\" /></p>", t);
+			Assert.Contains("<p>x<TorbeTra:keyword term=\"Parent:Child\" /></p><p><TorbeTra:keyword term=\"Cars:Coupes\" /><TorbeTra:keyword term=\"Trucks:Vans\" /></p>", t);
 		}
 
 		[Fact]
@@ -113,10 +115,11 @@ namespace TELTATRO.CatapultDitaImportKit.Tests
 		public async Task SvgScaleKeepsUnitsAndImagemapInBodyBecomesMap()
 		{
 			using ImportRun run = new ImportRun();
-			run.Write("p.svg", "<svg width=\"120px\" height=\"80px\"/>");
+			run.Write("p.svg", "<svg width=\"120.5px\" height=\"80px\"/>");
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 			string t = await Convert(run, "<body><image href=\"p.svg\" scale=\"50\"/><imagemap><image href=\"p.svg\"/><area><shape>rect</shape><coords>0,0,9,9</coords></area>"
 				+ "<area><shape>poly</shape><coords>1,2</coords></area></imagemap></body>");
-			Assert.Contains("style=\"width: 60px; height: 40px\"", t);
+			Assert.Contains("style=\"width: 60.25px; height: 40px\"", t);
 			Assert.Contains("<map id=\"map1\"><area shape=\"rectangle\" coords=\"0,0,9,9\" /><area shape=\"polygon\" coords=\"1,2\" /></map><body>", t);
 			Assert.Contains("<img class=\"image\" src=\"p.svg\" usemap=\"#map1\" />", t);
 		}
