@@ -126,7 +126,7 @@ namespace TELTATRO.CatapultDitaImportKit
 			int number = CurrentQuestionNumber;
 			h3_node.InnerXml = string.Format("Question {0}. {1}", number, h3_node.InnerXml);
 
-			CurrentQuestionNumber = (int)CurrentQuestionNumber + 1;
+			CurrentQuestionNumber = CurrentQuestionNumber + 1;
 
 			return h3_node;
 		}
@@ -1402,13 +1402,13 @@ namespace TELTATRO.CatapultDitaImportKit
 
             Url urAliasFile = new Url(mTemporaryProject.AliasFileFolder, mImportName, CatapultAliasFile.Extension);
 
-			urAliasFile = (Url)GetUniqueFilename(urAliasFile);
+			urAliasFile = GetUniqueFilename(urAliasFile);
 			aliasFile.SourceUrl = urAliasFile;
 			aliasFile.Save();
 			mOutputUrls.AddUnique(urAliasFile);
 
 			Url urCSHFile = new Url(mTemporaryProject.HeaderFileFolder, mImportName, CatapultHeaderFile.Extension);
-			urCSHFile = (Url)GetUniqueFilename(urCSHFile);
+			urCSHFile = GetUniqueFilename(urCSHFile);
 			FileSystem.Shared.TryWriteToDisk(headerFile.ToStream(), urCSHFile);
 			mOutputUrls.AddUnique(urCSHFile);
 		}
@@ -3156,7 +3156,7 @@ namespace TELTATRO.CatapultDitaImportKit
 		{
 			// scale is a percentage: scale="50" on a 200x100 image gives 100x50. The scale is
 			// ignored when width or height is given.
-			float factor = ((float)scale / 100f);
+			float factor = scale / 100f;
 
 			if (srcImage.Extension == "svg")
 			{
@@ -3192,7 +3192,7 @@ namespace TELTATRO.CatapultDitaImportKit
 			float num = float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) * factor;
 			string suffix = m.Groups[3].Value;
 
-			return ((float)num).ToString(CultureInfo.InvariantCulture) + suffix;
+			return num.ToString(CultureInfo.InvariantCulture) + suffix;
 		}
 
 		protected string GetTitleXmlStyleName(XmlNode ditaroot)
