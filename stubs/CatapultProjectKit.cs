@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 
@@ -522,11 +521,6 @@ namespace TELTATRO.CatapultProjectKit
 		protected bool mFailed;
 
 		private bool mKeepSourceLinks;
-		private CancellationToken mCancellationToken;
-		private int mProgress;
-		private int mProgressMax;
-		private int mProgress2;
-		private int mProgress2Max;
 		private HashSet<string> mGivenNames = new HashSet<string>();
 
 		public CatapultProject Project
@@ -558,13 +552,6 @@ namespace TELTATRO.CatapultProjectKit
 			set { mKeepSourceLinks = value; }
 		}
 
-		/// <summary>The host's cancel hook, honoured by ThrowOnAborted.</summary>
-		public CancellationToken CancellationToken
-		{
-			get { return mCancellationToken; }
-			set { mCancellationToken = value; }
-		}
-
 		public abstract IUrlList SourceUrls { get; set; }
 
 		public abstract void CleanUp();
@@ -591,33 +578,25 @@ namespace TELTATRO.CatapultProjectKit
 			return candidate;
 		}
 
+		// The example host has no cancel button and no progress bar: these do nothing.
 		protected void ThrowOnAborted()
 		{
-			mCancellationToken.ThrowIfCancellationRequested();
 		}
 
 		protected void SetProgress(int value, int max)
 		{
-			mProgress = value;
-			mProgressMax = max;
 		}
 
 		protected void IncProgress()
 		{
-			if (mProgress < mProgressMax)
-				mProgress++;
 		}
 
 		protected void SetProgress2(int value, int max)
 		{
-			mProgress2 = value;
-			mProgress2Max = max;
 		}
 
 		protected void IncProgress2()
 		{
-			if (mProgress2 < mProgress2Max)
-				mProgress2++;
 		}
 	}
 }
